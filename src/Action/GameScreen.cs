@@ -379,8 +379,8 @@ namespace TheWormings
             {
                 for (int j = 0; j < backgroundSplitImages.GetLength(1); j++)
                 {
-                    string bgFile = tilesRootPath + "\\background" + i + j + ".png";
-                    string mapFile = tilesRootPath + "\\map" + i + j + ".png";
+                    string bgFile = tilesRootPath + "/background" + i + j + ".png";
+                    string mapFile = tilesRootPath + "/map" + i + j + ".png";
 
                     backgroundSplitImages[i,j] = TextureLoader.FromFile(graphicsDevice, bgFile, tileWidth, tileHeight, 
                                                                  0, Usage.None, Format.Unknown, Pool.Managed, 
@@ -756,7 +756,7 @@ namespace TheWormings
                                                   break;
                     case Worm.WormState.Exploding : bank = (int)Worm.SoundBanksID.Explosion;
                                                   break;
-                    case Worm.WormState.Winning : bank = (int)Worm.SoundBanksID.Winning;
+                    case Worm.WormState.Winning : bank = (int)Worm.SoundBanksID.Winner;
                                                   break;
                     case Worm.WormState.Splatting : bank = (int)Worm.SoundBanksID.Stupid;
                                                   break;
@@ -1403,32 +1403,32 @@ namespace TheWormings
         #region[ Mouse and keyboard methods ]
         public override void OnKeyDown(KeyEventArgs e)
         {
-            if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.ToggleMinimap])
+            if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.ToggleMinimap])
             {
                 miniMap.Visible = !miniMap.Visible;
             }
             else
             {
-                if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.ToggleGameInfoBox])
+                if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.ToggleLevelInfo])
                 {
                     gameInfoBox.Visible = !gameInfoBox.Visible;
                 }
                 else
                 {
-                    if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.ToggleActionPanel])
+                    if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.ToggleActionPanel])
                     {
                         actionPanel.Visible = !actionPanel.Visible;
                     }
                     else
                     {
-                        if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.PauseGame])
+                        if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Pause])
                         {
                             // Toggle pause
                             pauseScreen = true;
                         }
                         else
                         {
-                            if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.MoveUp])
+                            if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.CameraUp])
                             {
                                 camera.MoveOnYAxis(-6);
                                 BoundTiles();
@@ -1436,7 +1436,7 @@ namespace TheWormings
                             }
                             else
                             {
-                                if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.MoveDown])
+                                if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.CameraDown])
                                 {
                                     camera.MoveOnYAxis(6);
                                     BoundTiles();
@@ -1444,7 +1444,7 @@ namespace TheWormings
                                 }
                                 else
                                 {
-                                    if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.MoveRight])
+                                    if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.CameraRight])
                                     {
                                         camera.MoveOnXAxis(6);
                                         BoundTiles();
@@ -1452,7 +1452,7 @@ namespace TheWormings
                                     }
                                     else
                                     {
-                                        if(e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.MoveLeft])
+                                        if(e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.CameraLeft])
                                         {
                                             camera.MoveOnXAxis(-6);
                                             BoundTiles();
@@ -1460,43 +1460,43 @@ namespace TheWormings
                                         }
                                         else
                                         {
-                                            if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.Blow])
+                                            if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Blow])
                                             {
                                                 actionPanel.ActualSelection = ActionID.Blow;
                                             }
                                             else
                                             {
-                                                if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.Bridge])
+                                                if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Bridge])
                                                 {
                                                     actionPanel.ActualSelection = ActionID.Bridge;
                                                 }
                                                 else
                                                 {
-                                                    if(e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.Drill])
+                                                    if(e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Drill])
                                                     {
                                                         actionPanel.ActualSelection = ActionID.Drill;
                                                     }
                                                     else
                                                     {
-                                                        if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.Explode])
+                                                        if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Explode])
                                                         {
                                                             actionPanel.ActualSelection = ActionID.Explode;
                                                         }
                                                         else
                                                         {
-                                                            if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.Parachute])
+                                                            if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Parachute])
                                                             {
                                                                 actionPanel.ActualSelection = ActionID.Parachute;
                                                             }
                                                             else
                                                             {
-                                                                if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.Stop])
+                                                                if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.Stop])
                                                                 {
                                                                     actionPanel.ActualSelection = ActionID.Stop;
                                                                 }
                                                                 else
                                                                 {
-                                                                    if(e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.ChangeBridge])
+                                                                    if(e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.BridgeType])
                                                                     {
                                                                         if (actionPanel.ActualSelection == ActionID.Bridge)
                                                                         {
@@ -1508,7 +1508,7 @@ namespace TheWormings
 
                                                                     else
                                                                     {
-                                                                        if (e.KeyCode == gameForm.GameKeysMap[(int)Wormings.GameActions.ToggleMusic])
+                                                                        if (e.KeyCode == gameForm.GameKeysMap[(int)ControlMappingIndex.MusicOnOff])
                                                                         {
                                                                             if (backgroundMusic != null && !backgroundMusic.Disposed)
                                                                             {
@@ -2043,7 +2043,7 @@ namespace TheWormings
 
                 // Cria o minimapa
                 miniMap = new Minimap((GameState)this, (int)WidgetID.MinimapId, new System.Drawing.Point(gameForm.ScreenSize.Width,
-                               gameForm.ScreenSize.Height), tilesRootPath + "\\mini.png",
+                               gameForm.ScreenSize.Height), tilesRootPath + "/mini.png",
                                                     new Size(mapSplitImages.GetLength(1) * tileWidth,
                                                                   mapSplitImages.GetLength(0) * tileHeight));
 

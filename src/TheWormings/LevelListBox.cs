@@ -76,7 +76,7 @@ namespace TheWormings
 
                 string screenshotPath = source.Configs["LevelDescription"].Get("TilesRootPath");
 
-                descriptor.ScreenshotPath = screenshotPath + @"\mini.png";
+                descriptor.ScreenshotPath = screenshotPath + "/mini.png";
 
                 descriptor.IniPath = levelDescriptorPaths[i];
 

@@ -146,9 +146,9 @@ namespace TheWormings
 
 			// Widget label size.
 			labelType =
-				gameForm.ClientSize.Width == 1366 ? Widget.LabelSize.Large :
-					gameForm.ClientSize.Width == 1024 ? Widget.LabelSize.Medium :
-					Widget.LabelSize.Small;
+				gameForm.ClientSize.Width == 1366 ? Widget.LabelSize.MAX :
+					gameForm.ClientSize.Width == 1024 ? Widget.LabelSize.MEDIUM :
+					Widget.LabelSize.MIN;
 
 			// X widget align.
 			widgetX =
