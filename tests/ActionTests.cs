@@ -111,16 +111,16 @@ namespace TheWormings.Tests
         {
             GameScreen screen = game.Play("Just walk");
             bool[,] map = Game.Get<bool[,]>(screen, "booleanMap");
-            Assert.True(map[610, 350]);
+            Assert.True(map[410, 350]);
 
             Worm worm = GiveFirstWorm(screen, ControlMappingIndex.Drill);
             game.RunUntil(() => worm.State == Worm.WormState.Drilling, 5);
             int x = (int)(worm.CollisionBox.X + worm.CollisionBox.Width / 2);
             game.Run(4);
 
-            Assert.True(worm.CollisionBox.Bottom > 610);
-            Assert.False(map[605, x]);
-            Assert.True(TileEmptyAt(screen, x, 605));
+            Assert.True(worm.CollisionBox.Bottom > 410);
+            Assert.False(map[405, x]);
+            Assert.True(TileEmptyAt(screen, x, 405));
             Assert.Equal(1, Game.Get<int[]>(screen, "avaliableActions")[(int)ActionID.Drill]);
         }
 
@@ -139,8 +139,8 @@ namespace TheWormings.Tests
             game.Run(2);
 
             Assert.Equal(Worm.WormState.Dead, worm.State);
-            Assert.False(map[605, x]);
-            Assert.True(TileEmptyAt(screen, x, 605));
+            Assert.False(map[405, x]);
+            Assert.True(TileEmptyAt(screen, x, 405));
         }
 
         [Fact]
@@ -151,18 +151,18 @@ namespace TheWormings.Tests
             int[] counts = Game.Get<int[]>(screen, "avaliableActions");
             game.Key(game.Form.GameKeysMap[(int)ControlMappingIndex.Bridge]);
 
-            screen.OnMouseMove(Game.Mouse(535, 600));          // into the floor
+            screen.OnMouseMove(Game.Mouse(535, 400));          // into the floor
             Assert.False(Game.Get<bool>(screen, "bridgeWellPlaced"));
-            screen.OnMouseDown(Game.Mouse(535, 600));
+            screen.OnMouseDown(Game.Mouse(535, 400));
             Assert.Equal(3, counts[(int)ActionID.Bridge]);
-            Assert.False(map[598, 535]);
+            Assert.False(map[398, 535]);
 
-            screen.OnMouseMove(Game.Mouse(535, 595));          // over the gap
+            screen.OnMouseMove(Game.Mouse(535, 395));          // over the gap
             Assert.True(Game.Get<bool>(screen, "bridgeWellPlaced"));
-            screen.OnMouseDown(Game.Mouse(535, 595));
+            screen.OnMouseDown(Game.Mouse(535, 395));
             Assert.Equal(2, counts[(int)ActionID.Bridge]);
-            Assert.True(map[598, 535]);
-            Assert.False(TileEmptyAt(screen, 535, 598));
+            Assert.True(map[398, 535]);
+            Assert.False(TileEmptyAt(screen, 535, 398));
 
             LevelCompletedScreen end = Assert.IsType<LevelCompletedScreen>(game.Run(120));
             Assert.Equal("LEVEL COMPLETED", Game.Get<string>(end, "title"));
