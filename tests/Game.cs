@@ -71,6 +71,22 @@ namespace TheWormings.Tests
             return Assert.IsType<T>(State);
         }
 
+        public OptionsScreen OpenOptions()
+        {
+            Key(Keys.Down);
+            Key(Keys.Return);
+            return RunUntil<OptionsScreen>();
+        }
+
+        public ControlConfigurationScreen OpenControls()
+        {
+            OpenOptions();
+            for (int i = 0; i < 4; i++)
+                Key(Keys.Down);
+            Key(Keys.Return);
+            return RunUntil<ControlConfigurationScreen>();
+        }
+
         /// <summary>Starts the level whose title is given, from the main menu, up to its game screen.</summary>
         public GameScreen Play(string levelTitle)
         {

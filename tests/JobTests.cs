@@ -72,9 +72,7 @@ namespace TheWormings.Tests
             using (Game game = new Game())
             {
                 MainScreen main = (MainScreen)game.State;
-                game.Key(Keys.Down);
-                game.Key(Keys.Return);
-                game.RunUntil<OptionsScreen>();
+                game.OpenOptions();
 
                 game.Key(Keys.Right);                       // Screen resolution
                 game.Frame();
@@ -111,13 +109,7 @@ namespace TheWormings.Tests
         {
             using (Game game = new Game())
             {
-                game.Key(Keys.Down);
-                game.Key(Keys.Return);
-                game.RunUntil<OptionsScreen>();
-                for (int i = 0; i < 4; i++)
-                    game.Key(Keys.Down);
-                game.Key(Keys.Return);
-                ControlConfigurationScreen controls = game.RunUntil<ControlConfigurationScreen>();
+                ControlConfigurationScreen controls = game.OpenControls();
                 ControlListBox list = Game.Get<ControlListBox>(controls, "controlList");
 
                 game.Key(Keys.Return);                      // Pause: <Press new key>

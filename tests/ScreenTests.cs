@@ -21,21 +21,10 @@ namespace TheWormings.Tests
             game.Dispose();
         }
 
-        private ControlConfigurationScreen OpenControls()
-        {
-            game.Key(Keys.Down);
-            game.Key(Keys.Return);
-            game.RunUntil<OptionsScreen>();
-            for (int i = 0; i < 4; i++)
-                game.Key(Keys.Down);
-            game.Key(Keys.Return);
-            return game.RunUntil<ControlConfigurationScreen>();
-        }
-
         [Fact]
         public void TheControlListScrollsOnlyWithinItsRows()
         {
-            ControlListBox list = Game.Get<ControlListBox>(OpenControls(), "controlList");
+            ControlListBox list = Game.Get<ControlListBox>(game.OpenControls(), "controlList");
             int hidden = 16 - Game.Get<int>(list, "visibleRows");
             Assert.True(hidden > 0);
 
@@ -59,7 +48,7 @@ namespace TheWormings.Tests
         [Fact]
         public void LeavingTheControlsWithoutSavingKeepsTheKeyMap()
         {
-            ControlConfigurationScreen controls = OpenControls();
+            ControlConfigurationScreen controls = game.OpenControls();
             ControlListBox list = Game.Get<ControlListBox>(controls, "controlList");
             string saved = File.ReadAllText(Path.Combine(game.Folder, "Controls.ini"));
             RectangleF rows = Game.Get<RectangleF[]>(list, "hotspots")[(int)HotspotsIndex.voices];
@@ -98,9 +87,7 @@ namespace TheWormings.Tests
         [Fact]
         public void VolumesStayWithinTheirRangeAndTheResolutionBoxWrapsAround()
         {
-            game.Key(Keys.Down);
-            game.Key(Keys.Return);
-            OptionsScreen options = game.RunUntil<OptionsScreen>();
+            OptionsScreen options = game.OpenOptions();
             Slider music = Game.Get<Slider[]>(options, "volSliders")[0];
 
             options.OnMouseDown(Game.Mouse(music.BoundingBox.X + music.BoundingBox.Width / 4, music.BoundingBox.Y + music.BoundingBox.Height / 2));

@@ -8,40 +8,36 @@ using System.Windows.Forms;
 
 namespace Microsoft.DirectX.Direct3D
 {
-    public enum DeviceType { Hardware = 1, Reference = 2, Software = 3 }
+    public enum DeviceType { Hardware = 1 }
 
     [Flags]
     public enum CreateFlags { SoftwareVertexProcessing = 0x20, HardwareVertexProcessing = 0x40, PureDevice = 0x10 }
 
     public enum Format { Unknown = 0, A8R8G8B8 = 21, X8R8G8B8 = 22, R5G6B5 = 23 }
 
-    public enum SwapEffect { Discard = 1, Flip = 2, Copy = 3 }
+    public enum SwapEffect { Discard = 1 }
 
     [Flags]
-    public enum ClearFlags { Target = 1, ZBuffer = 2, Stencil = 4 }
+    public enum ClearFlags { Target = 1 }
 
     public enum RenderStates { Lighting = 137, AlphaBlendEnable = 27 }
 
-    public enum TextureArgument { Diffuse = 0, Current = 1, TextureColor = 2 }
+    public enum TextureArgument { TextureColor = 2 }
 
     public enum BackBufferType { Mono = 0 }
 
-    public enum TextureFilter { None = 0, Point = 1, Linear = 2 }
+    public enum TextureFilter { None = 0 }
 
     public enum PrimitiveType { TriangleList = 4 }
 
     [Flags]
     public enum VertexFormats { Transformed = 0x4, Diffuse = 0x40, Texture1 = 0x100 }
 
-    public class GraphicsException : DirectXException
+    public class DeviceLostException : DirectXException
     {
     }
 
-    public class DeviceLostException : GraphicsException
-    {
-    }
-
-    public class DeviceNotResetException : GraphicsException
+    public class DeviceNotResetException : DirectXException
     {
     }
 

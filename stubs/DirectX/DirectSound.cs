@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace Microsoft.DirectX.DirectSound
 {
-    public enum CooperativeLevel { Normal = 1, Priority = 2, WritePrimary = 3 }
+    public enum CooperativeLevel { Priority = 2 }
 
     [Flags]
     public enum BufferPlayFlags { Default = 0, Looping = 1 }

@@ -7,7 +7,7 @@ using System.Drawing.Drawing2D;
 namespace Microsoft.DirectX.Direct3D
 {
     [Flags]
-    public enum SpriteFlags { None = 0, DoNotSaveState = 0x80, AlphaBlend = 0x10 }
+    public enum SpriteFlags { AlphaBlend = 0x10, DoNotSaveState = 0x80 }
 
     public struct ColorValue
     {

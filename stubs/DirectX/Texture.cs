@@ -9,14 +9,14 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.DirectX.Direct3D
 {
-    public enum Pool { Default = 0, Managed = 1, SystemMemory = 2 }
+    public enum Pool { Default = 0, Managed = 1 }
 
     public enum Usage { None = 0 }
 
-    public enum Filter { None = 1, Point = 2, Linear = 3 }
+    public enum Filter { None = 1, Linear = 3 }
 
     [Flags]
-    public enum LockFlags { None = 0, ReadOnly = 0x10, NoSystemLock = 0x800, DoNotWait = 0x4000 }
+    public enum LockFlags { ReadOnly = 0x10, NoSystemLock = 0x800, DoNotWait = 0x4000 }
 
     public struct ImageInformation
     {
@@ -40,7 +40,6 @@ namespace Microsoft.DirectX.Direct3D
         private uint[,] lockedPixels;
         private LockFlags lockFlags;
 
-        public bool Disposed { get; private set; }
         public int LevelOfDetail { get; set; }
 
         internal Texture(int[] pixels, int width, int height)
@@ -130,7 +129,6 @@ namespace Microsoft.DirectX.Direct3D
         public void Dispose()
         {
             ReleaseImages();
-            Disposed = true;
         }
     }
 
