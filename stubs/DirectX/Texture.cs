@@ -157,9 +157,9 @@ namespace Microsoft.DirectX.Direct3D
     {
         public static Texture FromFile(Device device, string srcFile)
         {
-            ImageInformation information = ImageInformationFromFile(srcFile);
-            return FromFile(device, srcFile, information.Width, information.Height, 1, Usage.None, Format.Unknown,
-                Pool.Managed, Filter.None, Filter.None, 0);
+            int width, height;
+            int[] pixels = ReadPixels(srcFile, out width, out height);
+            return new Texture(pixels, width, height);
         }
 
         /// <summary>
