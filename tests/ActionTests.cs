@@ -85,18 +85,6 @@ namespace TheWormings.Tests
             Assert.Equal(ActionID.Drill, panel.ActualSelection);
         }
 
-        // Gives the action to the first worm once it walks, and returns it
-        private Worm GiveFirstWorm(GameScreen screen, ControlMappingIndex action)
-        {
-            game.Run(3);
-            Worm worm = Game.Get<List<Worm>>(screen, "worms")[0];
-            game.RunUntil(() => worm.State == Worm.WormState.Walking, 5);
-            game.Key(game.Form.GameKeysMap[(int)action]);
-            RectangleF box = worm.HighlightBox;
-            screen.OnMouseDown(Game.Mouse(box.X + box.Width / 2, box.Y + box.Height / 2));
-            return worm;
-        }
-
         // Whether the map tile under the map point is empty (0x00FFFFFF)
         private static bool TileEmptyAt(GameScreen screen, int x, int y)
         {
@@ -113,7 +101,7 @@ namespace TheWormings.Tests
             bool[,] map = Game.Get<bool[,]>(screen, "booleanMap");
             Assert.True(map[410, 350]);
 
-            Worm worm = GiveFirstWorm(screen, ControlMappingIndex.Drill);
+            Worm worm = game.GiveFirstWorm(screen, ControlMappingIndex.Drill);
             game.RunUntil(() => worm.State == Worm.WormState.Drilling, 5);
             int x = (int)(worm.CollisionBox.X + worm.CollisionBox.Width / 2);
             game.Run(4);
@@ -130,7 +118,7 @@ namespace TheWormings.Tests
             GameScreen screen = game.Play("Just walk");
             bool[,] map = Game.Get<bool[,]>(screen, "booleanMap");
 
-            Worm worm = GiveFirstWorm(screen, ControlMappingIndex.Explode);
+            Worm worm = game.GiveFirstWorm(screen, ControlMappingIndex.Explode);
             Assert.Contains("Exploding", worm.StateToString);
             game.Run(7);
             Assert.Equal(Worm.WormState.Walking, worm.State);

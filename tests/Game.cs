@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -97,6 +99,18 @@ namespace TheWormings.Tests
                 Key(Keys.Down);
             Key(Keys.Return);
             return RunUntil<GameScreen>();
+        }
+
+        /// <summary>Gives the action (by its key) to the first worm once it walks, by a click on it.</summary>
+        public Worm GiveFirstWorm(GameScreen screen, ControlMappingIndex action)
+        {
+            Run(3);
+            Worm worm = Get<List<Worm>>(screen, "worms")[0];
+            RunUntil(() => worm.State == Worm.WormState.Walking, 5);
+            Key(Form.GameKeysMap[(int)action]);
+            RectangleF box = worm.HighlightBox;
+            screen.OnMouseDown(Mouse(box.X + box.Width / 2, box.Y + box.Height / 2));
+            return worm;
         }
 
         /// <summary>Game time through the main loop: frames of dt seconds of processing, until the

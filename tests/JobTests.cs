@@ -193,14 +193,9 @@ namespace TheWormings.Tests
             {
                 GameScreen screen = game.Play("Through the wall");
                 ActionPanel panel = Game.Get<ActionPanel>(screen, "actionPanel");
-                game.Run(3);
-                Worm worm = Game.Get<List<Worm>>(screen, "worms")[0];
-                game.RunUntil(() => worm.State == Worm.WormState.Walking, 5);
 
-                game.Key(game.Form.GameKeysMap[(int)ControlMappingIndex.Blow]);
+                Worm worm = game.GiveFirstWorm(screen, ControlMappingIndex.Blow);
                 Assert.Equal(ActionID.Blow, panel.ActualSelection);
-                RectangleF box = worm.HighlightBox;
-                screen.OnMouseDown(Game.Mouse(box.X + box.Width / 2, box.Y + box.Height / 2));
                 Assert.Equal(2, Game.Get<int[]>(screen, "avaliableActions")[(int)ActionID.Blow]);
 
                 game.RunUntil(() => worm.State == Worm.WormState.Blowing, 60);
