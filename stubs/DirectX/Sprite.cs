@@ -112,8 +112,8 @@ namespace Microsoft.DirectX.Direct3D
         }
 
         /// <summary>
-        /// Scaled to the destination size, rotated by the angle about the rotation center, then moved by
-        /// the position (as D3DX's Transformation2D).
+        /// Moved by minus the rotation center (in pixels of the source rectangle), scaled to the destination
+        /// size, rotated by the angle, then moved by the position: the rotation center lands on the position.
         /// </summary>
         public void Draw2D(Texture srcTexture, Rectangle srcRectangle, SizeF destinationSize, PointF rotationCenter,
             float rotationAngle, PointF position, Color color)
@@ -121,10 +121,10 @@ namespace Microsoft.DirectX.Direct3D
             Rectangle source = Whole(srcTexture, srcRectangle);
             using (System.Drawing.Drawing2D.Matrix transform = new System.Drawing.Drawing2D.Matrix())
             {
-                transform.Scale(destinationSize.Width / source.Width, destinationSize.Height / source.Height);
-                transform.Translate(-rotationCenter.X, -rotationCenter.Y, MatrixOrder.Append);
+                transform.Translate(-rotationCenter.X, -rotationCenter.Y);
+                transform.Scale(destinationSize.Width / source.Width, destinationSize.Height / source.Height, MatrixOrder.Append);
                 transform.Rotate((float)(rotationAngle * 180 / Math.PI), MatrixOrder.Append);
-                transform.Translate(rotationCenter.X + position.X, rotationCenter.Y + position.Y, MatrixOrder.Append);
+                transform.Translate(position.X, position.Y, MatrixOrder.Append);
                 device.DrawTexture(srcTexture, source, transform, color.ToArgb());
             }
         }

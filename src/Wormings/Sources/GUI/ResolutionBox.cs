@@ -170,7 +170,7 @@ namespace TheWormings
                 }
                 else
                 {
-                    arrowPosition = new PointF(boundingBox.X + boundingBox.Width - arrowSize.Width, boundingBox.Y + (boundingBox.Height / 2) - arrowSize.Height / 2);
+                    arrowPosition = new PointF(boundingBox.X + boundingBox.Width - arrowSize.Width, boundingBox.Y + (boundingBox.Height / 2));
                     rotation = 0;
                     c = rightArrowIsPressed ? Color.GreenYellow : Color.White;
                     currentArrow = !rightArrowIsSelected ? normalArrowTexture : selectedArrowTexture;
