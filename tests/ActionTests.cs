@@ -83,6 +83,9 @@ namespace TheWormings.Tests
             Assert.Equal(ActionID.Null, panel.ActualSelection);
             Assert.True(panel.OnMouseDown(Game.Mouse(slots[(int)ActionID.Drill].X + 5, slots[(int)ActionID.Drill].Y + 5)));
             Assert.Equal(ActionID.Drill, panel.ActualSelection);
+            panel.UpdateAvaliableActions(ActionID.Stop, true);
+            Assert.True(panel.OnMouseDown(Game.Mouse(slots[(int)ActionID.Stop].X + 5, slots[(int)ActionID.Stop].Y + 5)));
+            Assert.Equal(ActionID.Stop, panel.ActualSelection);
         }
 
         // Whether the map tile under the map point is empty (0x00FFFFFF)

@@ -43,6 +43,11 @@ namespace TheWormings.Tests
                 list.OnKeyDown(new KeyEventArgs(Keys.Down));
             Assert.Equal(15, Game.Get<int>(list, "currentSelection"));
             Assert.Equal(hidden, Game.Get<int>(list, "visibleLowerIndex"));
+
+            // A list further right keeps its down arrow in its own right column
+            ControlListBox right = new ControlListBox(game.State, 0, new Point(200, 100), 400, 300, game.Form.GameKeysMap);
+            right.OnMouseDown(Game.Mouse(right.BoundingBox.Right - 12, right.BoundingBox.Bottom - 12));
+            Assert.Equal(1, Game.Get<int>(right, "visibleLowerIndex"));
         }
 
         [Fact]
@@ -99,6 +104,17 @@ namespace TheWormings.Tests
             music.OnMouseDown(Game.Mouse(music.BoundingBox.X, music.BoundingBox.Y + music.BoundingBox.Height / 2));
             music.OnMouseMove(Game.Mouse(music.BoundingBox.Right + 100, 0));
             Assert.Equal(100, game.Form.MusicVolume);
+
+            Slider tens = new Slider(options, 0, new Point(100, 100), 200, 30, 10, 30, 40, true);   // a start out of range takes the middle
+            Assert.Equal(20, tens.MarkerPosition);
+            Assert.Equal(200, Game.Get<float>(tens, "absoluteMarkerPosition"));
+            tens.UpdateXYSize(new Point(100, 100), 200, 30);
+            Assert.Equal(200, Game.Get<float>(tens, "absoluteMarkerPosition"));
+            tens.MarkerPosition = 15;
+            Assert.Equal(150, Game.Get<float>(tens, "absoluteMarkerPosition"));
+            tens.OnMouseDown(Game.Mouse(250, 115));
+            Assert.Equal(25, tens.MarkerPosition);
+            Assert.Equal("1024x768", new ResolutionBox(options, 0, new Size(1366, 768)).Label);
 
             game.Key(Keys.Up);
             game.Key(Keys.Up);

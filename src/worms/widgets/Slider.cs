@@ -114,7 +114,7 @@ namespace TheWormings
                     markerPosition = value;
                     //calculate the absolut position in screen coords
                     absoluteMarkerPosition = absoluteRangeMin +
-                        ((absoluteRangeMax - absoluteRangeMin) / (rangeMax - rangeMin) * markerPosition);
+                        ((absoluteRangeMax - absoluteRangeMin) / (rangeMax - rangeMin) * (markerPosition - rangeMin));
                 }
 
                 //generate the new hotspot for the marker based on its new position
@@ -161,7 +161,7 @@ namespace TheWormings
             this.rangeMax = rangeMax;
             //starting marker position
             this.markerPosition = ((markerPosition <= rangeMax) && (markerPosition >= rangeMin)) ?
-                markerPosition : (rangeMax - rangeMin) / 2;
+                markerPosition : rangeMin + (rangeMax - rangeMin) / 2;
             //assign a position
             this.position = pos;
             this.height = height;
@@ -171,7 +171,7 @@ namespace TheWormings
             absoluteRangeMax = position.X + this.width;
             //calculate the absolute marker position
             absoluteMarkerPosition = absoluteRangeMin +
-                ((absoluteRangeMax - absoluteRangeMin) / (rangeMax - rangeMin) * markerPosition);
+                ((absoluteRangeMax - absoluteRangeMin) / (rangeMax - rangeMin) * (this.markerPosition - rangeMin));
             //assign id
             this.widgetID = id;
             //allocate hotspots
@@ -201,7 +201,7 @@ namespace TheWormings
             this.rangeMin = rangeMin;
             this.rangeMax = rangeMax;
             this.markerPosition = ((markerPosition <= rangeMax) && (markerPosition >= rangeMin)) ?
-                markerPosition : (rangeMax - rangeMin) / 2;
+                markerPosition : rangeMin + (rangeMax - rangeMin) / 2;
             this.widgetID = id;
             this.hotspots = new RectangleF[2];
             Initialize();
@@ -231,7 +231,7 @@ namespace TheWormings
                     float movement = (dragPoint - absoluteRangeMin) /
                         (absoluteRangeMax - absoluteRangeMin) *
                         (rangeMax - rangeMin);
-                    MarkerPosition = movement;
+                    MarkerPosition = rangeMin + movement;
                     markerIsHighlighted = true;
                     draggingMarker = true;
                     return true;
@@ -440,7 +440,7 @@ namespace TheWormings
             absoluteRangeMax = position.X + width;
             //calculate the absolute marker position
             absoluteMarkerPosition = absoluteRangeMin +
-                ((absoluteRangeMax - absoluteRangeMin) / (rangeMax - rangeMin) * markerPosition);
+                ((absoluteRangeMax - absoluteRangeMin) / (rangeMax - rangeMin) * (markerPosition - rangeMin));
 
             markerSize = (CurrentLabelSize == LabelSize.MAX) ? new SizeF(27.0f, 27.0f) :
               (CurrentLabelSize == LabelSize.MIN) ? new SizeF(19.0f, 19.0f) :

@@ -182,7 +182,7 @@ namespace TheWormings
 		{	//Calcolo il numero di righe che posso visualizzare, in base all'altezza della finestra:
 			visibleRows = ( int )( height / currentLabelSize );
 			//Calcolo la posizione della barra di scorrimento:
-			absoluteBarPosition = new PointF( width - position.X, position.Y + borderThickness );
+			absoluteBarPosition = new PointF( position.X + width - borderThickness - barWidth / 2, position.Y + borderThickness );
 			//Calcolo i bound superiori e inferiori:
 			lowerScrollYBound = ( int )( position.Y + borderThickness );
 			higherScrollYBound = ( int )( position.Y + height - borderThickness - ( barWidth * 2 ) );

@@ -19,7 +19,7 @@ namespace TheWormings
             this.width = width;
             widgetID = id;
             hotspots = new RectangleF[2];
-            this.currentIndex = currentSize.Width == 1366 ? 2 : (currentSize.Width == 1024 ? 1 : 0);
+            this.currentIndex = currentSize.Width == 1366 ? resolutionLabels.Length - 1 : (currentSize.Width == 1024 ? 1 : 0);
             label = resolutionLabels[currentIndex];
             GenBoundingBox();
             genHotspots();
@@ -29,7 +29,7 @@ namespace TheWormings
         public ResolutionBox(GameState s, int id,Size currentSize)
         {
             SendEvent = s.OnWidget;
-            this.currentIndex = currentSize.Width == 1366 ? 2 : (currentSize.Width == 1024 ? 1 : 0);     
+            this.currentIndex = currentSize.Width == 1366 ? resolutionLabels.Length - 1 : (currentSize.Width == 1024 ? 1 : 0);     
             label = resolutionLabels[currentIndex];
             widgetID = id;
             hotspots = new RectangleF[2];

@@ -302,6 +302,10 @@ namespace TheWormings
                 this.actualSelection = ActionID.Null;
                 activeHotspots[(int)id] = false;
             }
+            else
+            {
+                activeHotspots[(int)id] = true;
+            }
             this.BuildText();
         }
 
