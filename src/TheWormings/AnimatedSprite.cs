@@ -77,7 +77,7 @@ namespace TheWormings
         #endregion
 
         #region Methods
-        public AnimatedSprite() : base()
+        public AnimatedSprite()
         {
         }
         public AnimatedSprite(int cellHeight, int cellWidth, float secondsPerFrame,int numColumns,int startCell,int endCell)
@@ -110,10 +110,10 @@ namespace TheWormings
         // assume the caller called spriteBatch.Begin
         public void Draw(Sprite sprite, Texture texture)
         {
-            int column = currentFrame / numColumns;
-            int row = currentFrame % numColumns;
+            int row = currentFrame / numColumns;
+            int column = currentFrame % numColumns;
             // Pick the corrisponding rect ( the frame )
-            Rectangle rectToDraw = new Rectangle(row * cellWidth, column * cellHeight,
+            Rectangle rectToDraw = new Rectangle(column * cellWidth, row * cellHeight,
                                                     cellWidth, cellHeight);
             this.Draw(sprite, texture, rectToDraw, highlightedDraw?Color.Red:Color.White);
         }

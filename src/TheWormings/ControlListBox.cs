@@ -38,14 +38,14 @@ namespace TheWormings
             GenBoundingBox();
 
             CalcBarLength();
-            hotspots = new System.Drawing.RectangleF[5];
+            hotspots = new System.Drawing.RectangleF[(int)HotspotsIndex.NumDrawingBoxes];
 
             //0 - ==> ControlListBox
             //1 - ==> draggable scrollbar
             //2 - ==> up-arrow scroll
             //3 - ==> down-arrow scroll
             //4 - ==> upper/lower space between the up/down arrows and the scrollbar length
-            scrollDrawBoxes = new RectangleF[3];
+            scrollDrawBoxes = new RectangleF[(int)ScrollDrawIndex.NDrawingBoxes];
 
             //1 - ==> the vertical bar without the scrollbar length (empty space)
             //2 - ==> the up/down arrow (same png)
@@ -196,7 +196,7 @@ namespace TheWormings
          public override bool OnMouseDoubleClick(MouseEventArgs e)
         {
            
-            if (hotspots[0].Contains(e.Location))
+            if (hotspots[(int)HotspotsIndex.voices].Contains(e.Location))
             {
                 if (waitForInput)
                 {
@@ -236,7 +236,7 @@ namespace TheWormings
             }
             switch (hotspotIndex)
             {
-                case 2:
+                case (int)HotspotsIndex.upArrow:
                     upArrowIsHighlighted = true;
                     barIsHighlighted = true;
                     if (UpdateBarPosition(-barUnit))
@@ -245,7 +245,7 @@ namespace TheWormings
                         BuildText();
                     }
                     break;
-                case 3:
+                case (int)HotspotsIndex.downArrow:
                     downArrowIsHighlighted = true;
                     barIsHighlighted = true;
                     if (UpdateBarPosition(barUnit))
@@ -254,7 +254,7 @@ namespace TheWormings
                         BuildText();
                     }
                     break;
-                case 0:
+                case (int)HotspotsIndex.voices:
                     int pointerYPosition = e.Y - position.Y;
                     int index = visibleLowerIndex + (int)(pointerYPosition / currentLabelSize);
                     if (index < mapping.Length)
@@ -263,16 +263,16 @@ namespace TheWormings
                         BuildText();
                     }
                     break;
-                case 1:
+                case (int)HotspotsIndex.barSpace:
                     scrollPoint = e.Y;
                     scrolling = true;
                     barIsHighlighted = true;
                     break;
-                case 4:
+                case (int)HotspotsIndex.scrollRest:
                     float diff;
                     int barUnitsToJump;
-                    diff = e.Y < hotspots[1].Top ? e.Y - hotspots[1].Top - barWidth : e.Y - hotspots[1].Bottom;
-                    barUnitsToJump = (int) Math.Ceiling((double)(diff / barUnit));
+                    diff = e.Y < hotspots[(int)HotspotsIndex.barSpace].Top ? e.Y - hotspots[(int)HotspotsIndex.barSpace].Top - barWidth : e.Y - hotspots[(int)HotspotsIndex.barSpace].Bottom;
+                    barUnitsToJump = (int) Math.Ceiling(diff / barUnit);
                     diff = barUnitsToJump * barUnit;
                     if (UpdateBarPosition(diff))
                     {

@@ -65,8 +65,8 @@ namespace TheWormings
                 {
                     this.cameraSize = value;
 
-                    xScale = (float) miniMapSize.Width / (float) mapSize.Width;
-                    yScale = (float) miniMapSize.Height / (float) mapSize.Height;
+                    xScale = (float) miniMapSize.Width / mapSize.Width;
+                    yScale = (float) miniMapSize.Height / mapSize.Height;
 
                     newWidth = cameraSize.Width;
                     newHeight = cameraSize.Height;
@@ -77,8 +77,8 @@ namespace TheWormings
                     newWidth = actualViewSize.Width;
                     newHeight = actualViewSize.Height;
 
-                    xScale = (float)value.Width / (float)cameraSize.Width;
-                    yScale = (float)value.Height / (float)cameraSize.Height;
+                    xScale = (float)value.Width / cameraSize.Width;
+                    yScale = (float)value.Height / cameraSize.Height;
 
                     this.cameraSize = value;
                     checkDragBounds();
@@ -92,13 +92,13 @@ namespace TheWormings
 
         public void translateView(float cameraRelativeXTranslate, float cameraRelativeYTranslate)
         {
-            float xTranslate, yTranslate;
+            float xScale, yScale;
 
-            xTranslate = (float)actualViewSize.Width / (float)cameraSize.Width;
-            yTranslate = (float)actualViewSize.Height / (float)cameraSize.Height;
+            xScale = (float)actualViewSize.Width / cameraSize.Width;
+            yScale = (float)actualViewSize.Height / cameraSize.Height;
 
-            this.pastXTranslate += cameraRelativeXTranslate * xTranslate;
-            this.pastYTranslate += cameraRelativeYTranslate * yTranslate;
+            this.pastXTranslate += cameraRelativeXTranslate * xScale;
+            this.pastYTranslate += cameraRelativeYTranslate * yScale;
 
             if (Math.Abs(pastXTranslate) >= 1.0f)
             {
@@ -127,11 +127,11 @@ namespace TheWormings
             checkBounds();
 
             float xScale, yScale;
-            xScale = (float) cameraSize.Width / (float) actualViewSize.Width;
-            yScale = (float) cameraSize.Height / (float) actualViewSize.Height;
+            xScale = (float) cameraSize.Width / actualViewSize.Width;
+            yScale = (float) cameraSize.Height / actualViewSize.Height;
 
-            Point dragDelta = new Point((int)(actualViewPosition.X * xScale), (int)(actualViewPosition.Y * yScale));
-            SendEvent(widgetID, dragDelta);
+            Point cameraPosition = new Point((int)(actualViewPosition.X * xScale), (int)(actualViewPosition.Y * yScale));
+            SendEvent(widgetID, cameraPosition);
 
         }
         private void checkBounds()
@@ -271,7 +271,7 @@ namespace TheWormings
             if (visible)
             {
 
-                using (Line l = new Line(graphicsDevice))
+                using (Line line = new Line(graphicsDevice))
                 {
 
                     batchSprite.Begin(SpriteFlags.AlphaBlend);
@@ -280,7 +280,7 @@ namespace TheWormings
                         new PointF(position.X + borderThickness,position.Y + borderThickness), Color.White);
                     batchSprite.End();
 
-                    l.Antialias = false;
+                    line.Antialias = false;
 
                     Vector2[] lines = new Vector2[5];
 
@@ -306,12 +306,12 @@ namespace TheWormings
                                 break;
                         }
 
-                        l.Width = i == 0 ? borderThickness : viewBorderThickness;
+                        line.Width = i == 0 ? borderThickness : viewBorderThickness;
                         lineColor = i == 0 ? bordersColor : viewRectangleColor;
 
-                        l.Begin();
-                        l.Draw(lines, lineColor);
-                        l.End();
+                        line.Begin();
+                        line.Draw(lines, lineColor);
+                        line.End();
 
                     }
 

@@ -16,7 +16,6 @@ namespace TheWormings
 
 
         public StaticSprite()
-            : base()
         {
            
         }

@@ -211,12 +211,12 @@ namespace TheWormings
 
         private void BuildText()
         {
-            int X_OFFSET = (int)(this.currentLabelSize * 1.5f); 
+            int labelWidth = (int)(this.currentLabelSize * 1.5f); 
             font.ClearStrings();
             for (int i = 0; i < this.avaliableActions.Length; ++i)
             {
-                Rectangle tmp = new Rectangle((int)hotspots[i].Right -X_OFFSET,(int)(hotspots[i].Bottom - this.currentLabelSize), X_OFFSET, (int)this.currentLabelSize);
-                font.AddString(this.avaliableActions[i].ToString(), tmp, this.labelHAlignment,
+                Rectangle labelBox = new Rectangle((int)hotspots[i].Right -labelWidth,(int)(hotspots[i].Bottom - this.currentLabelSize), labelWidth, (int)this.currentLabelSize);
+                font.AddString(this.avaliableActions[i].ToString(), labelBox, this.labelHAlignment,
                                this.currentLabelSize, this.labelColor, true);
             }
         }
@@ -227,32 +227,32 @@ namespace TheWormings
                 batchSprite.Begin(SpriteFlags.DoNotSaveState);
                 for (int i = 0; i < actions.Length; ++i)
                 {
-                    System.Drawing.Color tmp = activeHotspots[i]?(i==(int)actualSelection?Color.White:Color.SpringGreen):Color.Red;
-                    batchSprite.Draw2D(actions[i], Rectangle.Empty, new SizeF(squaresDim,squaresDim), new PointF(hotspots[i].X,hotspots[i].Y), tmp);
+                    System.Drawing.Color tint = activeHotspots[i]?(i==(int)actualSelection?Color.White:Color.SpringGreen):Color.Red;
+                    batchSprite.Draw2D(actions[i], Rectangle.Empty, new SizeF(squaresDim,squaresDim), new PointF(hotspots[i].X,hotspots[i].Y), tint);
                 }
                 batchSprite.End();
 
-                using (Line tmp = new Line(graphicsDevice))
+                using (Line line = new Line(graphicsDevice))
                 {
-                    tmp.Antialias = false;
-                    tmp.Width = innerBorderThickness;
+                    line.Antialias = false;
+                    line.Width = innerBorderThickness;
                     // Inner Borders
                     Vector2[] innerBorders = new Vector2[2];
                     for (int i = 1; i <= rowsNumber - 1; ++i)
                     {
                         innerBorders[0]=new Vector2(position.X+borderThickness,position.Y+borderThickness+i*squaresDim);
                         innerBorders[1]=new Vector2(position.X-borderThickness+width, position.Y + borderThickness + i * squaresDim);
-                        tmp.Begin();
-                        tmp.Draw(innerBorders, innerBorderColor);
-                        tmp.End();
+                        line.Begin();
+                        line.Draw(innerBorders, innerBorderColor);
+                        line.End();
                     }
                     for (int i = 1; i <= columnsNumber - 1; ++i)
                     {
                         innerBorders[0]=new Vector2(position.X + borderThickness + i * squaresDim, position.Y + borderThickness);
                         innerBorders[1]=new Vector2(position.X + borderThickness + i * squaresDim, position.Y-borderThickness+height);
-                        tmp.Begin();
-                        tmp.Draw(innerBorders, innerBorderColor);
-                        tmp.End();
+                        line.Begin();
+                        line.Draw(innerBorders, innerBorderColor);
+                        line.End();
                     }
 
                     // Real Borders
@@ -263,10 +263,10 @@ namespace TheWormings
                         new Vector2(this.boundingBox.X+borderThickness,this.boundingBox.Y+this.boundingBox.Height-borderThickness),
                         new Vector2(this.boundingBox.X+borderThickness,this.boundingBox.Y+borderThickness)
                     };
-                    tmp.Width = borderThickness;
-                    tmp.Begin();
-                    tmp.Draw(borders, bordersColor);
-                    tmp.End();
+                    line.Width = borderThickness;
+                    line.Begin();
+                    line.Draw(borders, bordersColor);
+                    line.End();
                 }
                 font.Render(graphicsDevice);
             }
@@ -291,7 +291,7 @@ namespace TheWormings
 
         public void UpdateAvaliableActions(ActionID id, bool increment)
         {
-            int incrementValue = increment == true ? 1 : -1;
+            int incrementValue = increment ? 1 : -1;
             avaliableActions[(int)id] += incrementValue;
             if (avaliableActions[(int)id] < 0)
             {

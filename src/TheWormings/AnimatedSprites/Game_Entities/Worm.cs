@@ -49,10 +49,10 @@ namespace TheWormings {
 			get {return velocity;}
 			set {velocity = value;}
 		}
-		private int iD;
+		private int id;
 		private bool waitingToBlow = false, isAbleToParachute = false;
 		private bool isGoingToExplode;
-		public int ID {get {return iD;}}
+		public int ID {get {return id;}}
 		public RectangleF HighlightBox {
 			get {
 				switch (state) {
@@ -78,9 +78,9 @@ namespace TheWormings {
 			get {
 				switch (state) {
 					case WormState.Walking:
-						int injure = 0;
-						if (currentFrame > 4 && currentFrame < 10) injure = 2;
-						return new RectangleF((XScale > 0) ? XPosition + 9 : XPosition - cellWidth + 7.5f - injure, YPosition + 10, (XScale > 0) ? cellWidth - 2 * 7 + injure : cellWidth - 13.5f, cellHeight - 10);
+						int strideWidth = 0;
+						if (currentFrame > 4 && currentFrame < 10) strideWidth = 2;
+						return new RectangleF((XScale > 0) ? XPosition + 9 : XPosition - cellWidth + 7.5f - strideWidth, YPosition + 10, (XScale > 0) ? cellWidth - 2 * 7 + strideWidth : cellWidth - 13.5f, cellHeight - 10);
 					case WormState.Winning: return new RectangleF((XScale > 0) ? XPosition + 5f : XPosition - cellWidth + 3f, YPosition + 6, cellWidth - 2 * 5.5f, cellHeight - 5);
 					case WormState.PreparingToBlow: return new RectangleF((XScale > 0) ? XPosition + 9 : XPosition - cellWidth + 7.5f, YPosition + 10, (XScale > 0) ? cellWidth - 2 * 7 : cellWidth - 13.5f, cellHeight - 9);
 					case WormState.Blowing: return new RectangleF((XScale > 0) ? XPosition + 8f : XPosition - cellWidth + 2f, YPosition + 5, (XScale > 0) ? cellWidth - 9 : cellWidth - 10, cellHeight - 5);
@@ -94,10 +94,10 @@ namespace TheWormings {
 					case WormState.Stopping: return new RectangleF((XScale > 0) ? XPosition + 9f : XPosition - cellWidth + 7f, YPosition + 6, (XScale > 0) ? cellWidth - 17.5f : cellWidth - 17.5f, cellHeight - 6);
 					case WormState.Splatting: return new RectangleF((XScale > 0) ? XPosition + 5f : XPosition - cellWidth + 5f, YPosition + 8, cellWidth - 11, cellHeight - 4);
 					case WormState.Parachuting:
-						int cf = currentFrame - startCell;
-						float pushx = 0;
-						if (cf < 7 || cf > 22) pushx = (XScale > 0) ? 8 : -4;
-						return new RectangleF(((XScale > 0) ? XPosition + 7f : XPosition - cellWidth + 6f) + pushx, YPosition + 8, cellWidth / 4 + 1, cellHeight - 5);
+						int parachuteFrame = currentFrame - startCell;
+						float pushX = 0;
+						if (parachuteFrame < 7 || parachuteFrame > 22) pushX = (XScale > 0) ? 8 : -4;
+						return new RectangleF(((XScale > 0) ? XPosition + 7f : XPosition - cellWidth + 6f) + pushX, YPosition + 8, cellWidth / 4 + 1, cellHeight - 5);
 					case WormState.PreparingToParachute: case WormState.BackFromParachuting: return new RectangleF((XScale > 0) ? XPosition + 9 : XPosition - cellWidth + 7.5f, YPosition + 10, (XScale > 0) ? cellWidth - 2 * 7 : cellWidth - 13.5f, cellHeight - 9);
 					default: return RectangleF.Empty;
 				}
@@ -157,7 +157,7 @@ namespace TheWormings {
 			numColumns = settings.Configs["Animations"].GetInt("SpriteSheetColumns");
 			secondsPerFrame = settings.Configs["Animations"].GetFloat("SecondsPerFrame");
 			State = WormState.Walking;
-			iD = ID;
+			id = ID;
 			currentFrame = startCell;
 		}
 		public void Update (float elapsedTime, bool[,] booleanMap, List<Worm> stoppers) {
@@ -188,8 +188,7 @@ namespace TheWormings {
 			}
 			if (XScale < 0f) expectedVel.X *= -1f;
 			if (YScale < 0f) expectedVel.Y *= -1f;
-			Vector2 outputVel = DetermineVelocity(booleanMap, expectedVel, stoppers);
-			Position += outputVel;
+			Position += DetermineVelocity(booleanMap, expectedVel, stoppers);
 			base.Update(elapsedTime);
 			if (currentFrame == endCell) switch (state) {
 				case WormState.Dead: break;
@@ -219,16 +218,13 @@ namespace TheWormings {
 		}
 		private Vector2 DetermineVelocity (bool[,] booleanMap, Vector2 expectedVel, List<Worm> stoppers) {
 			if (state == WormState.Winning) return expectedVel;
-			Vector2 wcor = CheckWorldCollision(booleanMap, expectedVel);
-			return CheckStopperCollision(stoppers, wcor);
+			return CheckStopperCollision(stoppers, CheckWorldCollision(booleanMap, expectedVel));
 		}
 		private Vector2 CheckWorldCollision (bool[,] map, Vector2 expectedVel) {
-			Vector2 bestVel = new Vector2(expectedVel.X, expectedVel.Y);
+			Vector2 bestVel = expectedVel;
 			/*						X collision					*/
 			if (state != WormState.PreparingToDrill && state != WormState.Drilling) {
-				int x = (int)(((XScale > 0) ? CollisionBox.Right : CollisionBox.X) + expectedVel.X), y;
-				y = (int)CollisionBox.Top - 1;
-				int X = x, Y = y;
+				int X = (int)(((XScale > 0) ? CollisionBox.Right : CollisionBox.X) + expectedVel.X), Y = (int)CollisionBox.Top - 1;
 				bool wallCollision = false, 
 					floorCollision = false,
 					mapOutsideX = false,
@@ -275,25 +271,25 @@ namespace TheWormings {
 				case WormState.Walking: case WormState.Blowing: case WormState.Falling: case WormState.Drilling: case WormState.Parachuting: case WormState.Stopping:
 				case WormState.PreparingToDrill: case WormState.PreparingToBlow: case WormState.PreparingToParachute: case WormState.Dead:
 				float yScaler = state == WormState.Drilling || state == WormState.Dead ? 1f : .55f;
-					int y = (int)(((XScale > 0) ? CollisionBox.Right - CollisionBox.Width * yScaler : CollisionBox.X));
-					int x = (int)((state == WormState.Drilling) ? CollisionBox.Bottom - 1f : CollisionBox.Bottom);
-				if (x >= map.GetLength(0)) {
+					int x = (int)(((XScale > 0) ? CollisionBox.Right - CollisionBox.Width * yScaler : CollisionBox.X));
+					int y = (int)((state == WormState.Drilling) ? CollisionBox.Bottom - 1f : CollisionBox.Bottom);
+				if (y >= map.GetLength(0)) {
 					outOfMap = true;
 					bestVel.Y = 0;
 					return bestVel;
 				} else {
 					bool floorCollision = false;
 					for (int i = 0; !floorCollision && i < (int)(CollisionBox.Width * yScaler); i++) {
-						if (map[x, y + i]) floorCollision = true;
+						if (map[y, x + i]) floorCollision = true;
 					}
 					if (!floorCollision) {
 						// fall
 						if (state == WormState.Walking || state == WormState.Blowing || state == WormState.Drilling) {
-							bool canFall = false; int i2 = 0, n = 1;
-							for (; !canFall && i2 < (int)(CollisionBox.Width * yScaler); i2++) {
+							bool floorNear = false; int i2 = 0, n = 1;
+							for (; !floorNear && i2 < (int)(CollisionBox.Width * yScaler); i2++) {
 								for (n = 1; n < 8; n++) {
-									if (x + n >= map.GetLength(0) || map[x + n, y + i2]) {
-										canFall = true;
+									if (y + n >= map.GetLength(0) || map[y + n, x + i2]) {
+										floorNear = true;
 										break;
 									}
 								}
@@ -324,34 +320,34 @@ namespace TheWormings {
 			return bestVel;
 		}
 		private void AdjustYPosition (bool[,] map) {
-			int x = 0, width = 0;
+			int x = 0, endX = 0;
 			switch (state) {
 				case WormState.Dead:
 					x = (int)(CollisionBox.X + CollisionBox.Width * .4f);
-					width = (int)(x + CollisionBox.Width * .2f);
+					endX = (int)(x + CollisionBox.Width * .2f);
 					break;
 				case WormState.Stopping: case WormState.BackFromParachuting:
 					x = (int)(CollisionBox.X + CollisionBox.Width * ((XScale > 0) ? .05f : .55f));
-					width = (int)(x + CollisionBox.Width * .45f);
+					endX = (int)(x + CollisionBox.Width * .45f);
 					break;
 			}
 			int y = (int)CollisionBox.Bottom + 1;
 			bool found = false, moveToCeiling = false;
-			for (int i = x; i < width; i++) {
+			for (int i = x; i < endX; i++) {
 				if (map[y, i]) {
 					moveToCeiling = true;
 					break;
 				}
 			}
-			int iterator = moveToCeiling ? -1 : 1;
+			int step = moveToCeiling ? -1 : 1;
 			while (!found) {
-				for (int i = x; i < width; i++) {
+				for (int i = x; i < endX; i++) {
 					if (map[y, i]) {
 						found = true;
 						break;
 					}
 				}
-				y += iterator;
+				y += step;
 			}
 			YPosition += (int)(y - CollisionBox.Bottom);
 		}

@@ -129,16 +129,16 @@ namespace TheWormings
 			float  spacing = ( menuLabels[ 0 ].Length + menuLabels[ 1 ].Length ) * size * 0.8f;
 			float  additionalSpacing = 20f;
 			
-			menuBoundingBoxes[ 0 ] = new RectangleF( ( float )( sSize.Width - spacing + additionalSpacing ), menuY, ( menuLabels[ 0 ].Length * size ) - additionalSpacing, size );
-			menuBoundingBoxes[ 1 ] = new RectangleF(  ( float )( sSize.Width - ( menuLabels[ 1 ].Length * size ) -5 ), menuY, ( menuLabels[ 1 ].Length * size ), size ); 
+			menuBoundingBoxes[ 0 ] = new RectangleF( sSize.Width - spacing + additionalSpacing, menuY, ( menuLabels[ 0 ].Length * size ) - additionalSpacing, size );
+			menuBoundingBoxes[ 1 ] = new RectangleF(  sSize.Width - ( menuLabels[ 1 ].Length * size ) -5, menuY, ( menuLabels[ 1 ].Length * size ), size ); 
 			
 			menuFont.AddString( menuLabels[ 0 ], menuBoundingBoxes[ 0 ], BitmapFont.Align.Right, size, menuSaveColor, true );
 			menuFont.AddString( menuLabels[ 1 ], menuBoundingBoxes[ 1 ], BitmapFont.Align.Right, size, menuCancelColor, true );
 			
 			int  highlight = saveHighlight? 0 : 1;
-			RectangleF  r = new RectangleF( menuBoundingBoxes[ highlight ].X + 2, menuBoundingBoxes[ highlight ].Y + 2, menuBoundingBoxes[ highlight ].Width, menuBoundingBoxes[ highlight ].Height );
+			RectangleF  highlightBox = new RectangleF( menuBoundingBoxes[ highlight ].X + 2, menuBoundingBoxes[ highlight ].Y + 2, menuBoundingBoxes[ highlight ].Width, menuBoundingBoxes[ highlight ].Height );
 			
-			menuFont.AddString( menuLabels[ highlight ], r, BitmapFont.Align.Right, size, highlightColor, true );
+			menuFont.AddString( menuLabels[ highlight ], highlightBox, BitmapFont.Align.Right, size, highlightColor, true );
 		}	//end-BuildMenu
 		
 		public override void OnLostDevice()
@@ -200,7 +200,7 @@ namespace TheWormings
 			titleFontSize = (int )( titleFontSize * 1.77f );
 			
 			float  menuFontSize = ( sSize.Width == 1366)? menuMaxSize : ( sSize.Width == 1024)? menuMediumSize : menuMinSize;
-			controlList = new ControlListBox( this, 0, new Point( nextX, titleFontSize ), sSize.Width - ( space * 2 ), ( int )( sSize.Height - titleFontSize - space - menuFontSize * 3 ), gameForm.GameKeysMap );
+			controlList = new ControlListBox( this, (int)WidgetID.ControlListId, new Point( nextX, titleFontSize ), sSize.Width - ( space * 2 ), ( int )( sSize.Height - titleFontSize - space - menuFontSize * 3 ), gameForm.GameKeysMap );
 			menuY = ( int )( controlList.Position.Y + controlList.Height + menuFontSize );
 			
 			BuildTitle();
@@ -243,12 +243,12 @@ namespace TheWormings
 		
 		public override StackUpdate OnGameProcessing( float elapsedTime )
 		{
-			StackUpdate  u = new StackUpdate();
+			StackUpdate  update = new StackUpdate();
 			
-			u.PopCurrentState = finishedConf;
+			update.PopCurrentState = finishedConf;
 			finishedConf = false;
-			u.NewState = null;
-			return u;
+			update.NewState = null;
+			return update;
 		}	//end-OnGameProcessing
 		
 		public override void OnMouseDoubleClick( System.Windows.Forms.MouseEventArgs e )

@@ -78,14 +78,14 @@ namespace TheWormings
 		public override void Draw( Microsoft.DirectX.Direct3D.Device graphicsDevice, Microsoft.DirectX.Direct3D.Sprite batchSprite )
 		{	//Disegno la scroll bar:
             batchSprite.Begin(  Microsoft.DirectX.Direct3D.SpriteFlags.AlphaBlend );
-            Rectangle upRec = barIsHighlighted? new Rectangle( ( int )scrollbarSquaresDim, 0, scrollbarSquaresDim, scrollbarSquaresDim ) : new Rectangle( 0, 0, scrollbarSquaresDim, scrollbarSquaresDim );
-            Rectangle leftRec = (upArrowIsHighlighted)? new Rectangle( ( int )scrollbarSquaresDim, ( int )scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim ) : new Rectangle( 0, ( int )scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim );
-            Rectangle rightRec = (downArrowIsHighlighted)? new Rectangle( ( int )scrollbarSquaresDim, ( int )scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim ) : new Rectangle( 0, ( int )scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim );
-            PointF   center = new PointF( ( int )( scrollbarSquaresDim / 2 ), ( int )( scrollbarSquaresDim / 2 ) );
+            Rectangle barRec = barIsHighlighted? new Rectangle( scrollbarSquaresDim, 0, scrollbarSquaresDim, scrollbarSquaresDim ) : new Rectangle( 0, 0, scrollbarSquaresDim, scrollbarSquaresDim );
+            Rectangle upArrowRec = (upArrowIsHighlighted)? new Rectangle( scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim ) : new Rectangle( 0, scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim );
+            Rectangle downArrowRec = (downArrowIsHighlighted)? new Rectangle( scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim ) : new Rectangle( 0, scrollbarSquaresDim, scrollbarSquaresDim, scrollbarSquaresDim );
+            PointF   center = new PointF( scrollbarSquaresDim / 2, scrollbarSquaresDim / 2 );
             
-            batchSprite.Draw2D( scrollbarTexture, upRec, scrollDrawBoxes[ 2 ].Size, center, 0, scrollDrawBoxes[ 2 ].Location, Color.White );
-            batchSprite.Draw2D( scrollbarTexture, leftRec, scrollDrawBoxes[ 0 ].Size, center, ( float )Math.PI, scrollDrawBoxes[ 0 ].Location, Color.White );
-            batchSprite.Draw2D( scrollbarTexture, rightRec, scrollDrawBoxes[ 1 ].Size, center, 0, scrollDrawBoxes[ 1 ].Location, Color.White );
+            batchSprite.Draw2D( scrollbarTexture, barRec, scrollDrawBoxes[ (int)ScrollDrawIndex.bar ].Size, center, 0, scrollDrawBoxes[ (int)ScrollDrawIndex.bar ].Location, Color.White );
+            batchSprite.Draw2D( scrollbarTexture, upArrowRec, scrollDrawBoxes[ (int)ScrollDrawIndex.upArrow ].Size, center, ( float )Math.PI, scrollDrawBoxes[ (int)ScrollDrawIndex.upArrow ].Location, Color.White );
+            batchSprite.Draw2D( scrollbarTexture, downArrowRec, scrollDrawBoxes[ (int)ScrollDrawIndex.downArrow ].Size, center, 0, scrollDrawBoxes[ (int)ScrollDrawIndex.downArrow ].Location, Color.White );
             batchSprite.End();
             
             using ( Microsoft.DirectX.Direct3D.Line  line = new Microsoft.DirectX.Direct3D.Line( graphicsDevice ) )
@@ -97,22 +97,22 @@ namespace TheWormings
             	
             	for ( int i = 0; i <= numLine; i ++ )
             	{
-            		Color  c = ( i == numLine )? bordersColor : innerBorderColor;
-            		Vector2[]  v;
+            		Color  lineColor = ( i == numLine )? bordersColor : innerBorderColor;
+            		Vector2[]  vertices;
             		
             		if ( i < numLine - 1 )
             		{	//Righe tutte uguali che formano l'interno:
-            			v = new Vector2[ 2 ] { new Vector2( position.X + borderThickness, position.Y + borderThickness + ( currentLabelSize * ( i + 1 ) ) ),
+            			vertices = new Vector2[ 2 ] { new Vector2( position.X + borderThickness, position.Y + borderThickness + ( currentLabelSize * ( i + 1 ) ) ),
             				new Vector2( position.X + boundingBox.Width - borderThickness - barWidth, position.Y + borderThickness + ( currentLabelSize * ( i + 1 ) ) ) }; 
             		}	//end-if
             		else if ( i == numLine - 1 )
             		{	//La riga da dove inizia il box della barra di scorrimento:
-            			v = new Vector2[ 2 ] { new Vector2( position.X + boundingBox.Width - borderThickness - barWidth, position.Y + borderThickness ),
+            			vertices = new Vector2[ 2 ] { new Vector2( position.X + boundingBox.Width - borderThickness - barWidth, position.Y + borderThickness ),
             				new Vector2( position.X + boundingBox.Width - borderThickness - barWidth, position.Y + boundingBox.Height - borderThickness ) };
             		}	//end-else-if
             		else
             		{	//La riga corrispondente al bordo esterno:
-   			            v = new Vector2[ 5 ] { new Vector2( boundingBox.X + borderThickness, boundingBox.Y + borderThickness ),
+   			            vertices = new Vector2[ 5 ] { new Vector2( boundingBox.X + borderThickness, boundingBox.Y + borderThickness ),
             				new Vector2( boundingBox.X + boundingBox.Width - borderThickness, boundingBox.Y + borderThickness ),
             				new Vector2( boundingBox.X + boundingBox.Width - borderThickness, boundingBox.Y + boundingBox.Height - borderThickness ),
             				new Vector2( boundingBox.X + borderThickness, boundingBox.Y + boundingBox.Height - borderThickness ),
@@ -123,7 +123,7 @@ namespace TheWormings
             			line.Width = borderThickness;
             		
             		line.Begin();
-            		line.Draw( v, c );
+            		line.Draw( vertices, lineColor );
             		line.End();
             	}	//end-for
             }	//end-using
@@ -165,17 +165,17 @@ namespace TheWormings
 	    }	//end-GenBoundingBox
 		
 	    protected void genHotspots() {
-	    	hotspots[ 0 ] = new RectangleF( position.X + borderThickness, position.Y +  borderThickness, width - barWidth - ( innerBorderThickness * 2 ) - borderThickness, height - ( borderThickness * 3.7f ) );
-	    	hotspots[ 1 ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, absoluteBarPosition.Y + barWidth, barWidth, barLength );
-	    	scrollDrawBoxes[ 2 ] = new RectangleF( absoluteBarPosition.X, absoluteBarPosition.Y + barLength / 2 + barWidth, barWidth, barLength );
+	    	hotspots[ (int)HotspotsIndex.voices ] = new RectangleF( position.X + borderThickness, position.Y +  borderThickness, width - barWidth - ( innerBorderThickness * 2 ) - borderThickness, height - ( borderThickness * 3.7f ) );
+	    	hotspots[ (int)HotspotsIndex.barSpace ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, absoluteBarPosition.Y + barWidth, barWidth, barLength );
+	    	scrollDrawBoxes[ (int)ScrollDrawIndex.bar ] = new RectangleF( absoluteBarPosition.X, absoluteBarPosition.Y + barLength / 2 + barWidth, barWidth, barLength );
 	    	
-	    	hotspots[ 2 ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, position.Y +  borderThickness, barWidth, barWidth );
-	    	scrollDrawBoxes[ 0 ] = new RectangleF( absoluteBarPosition.X, position.Y + borderThickness + barWidth / 2, barWidth, barWidth );
+	    	hotspots[ (int)HotspotsIndex.upArrow ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, position.Y +  borderThickness, barWidth, barWidth );
+	    	scrollDrawBoxes[ (int)ScrollDrawIndex.upArrow ] = new RectangleF( absoluteBarPosition.X, position.Y + borderThickness + barWidth / 2, barWidth, barWidth );
 	    	
-	    	hotspots[ 3 ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, position.Y + height - borderThickness - barWidth, barWidth, barWidth );
-	    	scrollDrawBoxes[ 1 ] = new RectangleF( absoluteBarPosition.X, position.Y + height - borderThickness - (barWidth / 2), barWidth, barWidth );
+	    	hotspots[ (int)HotspotsIndex.downArrow ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, position.Y + height - borderThickness - barWidth, barWidth, barWidth );
+	    	scrollDrawBoxes[ (int)ScrollDrawIndex.downArrow ] = new RectangleF( absoluteBarPosition.X, position.Y + height - borderThickness - (barWidth / 2), barWidth, barWidth );
 	    	
-	    	hotspots[ 4 ] = new RectangleF( hotspots[ 0 ].Right, position.Y + borderThickness + barWidth, barWidth, height - borderThickness * 2 - barWidth * 2  );
+	    	hotspots[ (int)HotspotsIndex.scrollRest ] = new RectangleF( hotspots[ (int)HotspotsIndex.voices ].Right, position.Y + borderThickness + barWidth, barWidth, height - borderThickness * 2 - barWidth * 2  );
 	    }	//end-genHotspots
 		
 		protected void CalcBarLength()
@@ -299,8 +299,8 @@ namespace TheWormings
 	        
 	        if ( barChanged )
 	        {
-	        	hotspots[ 1 ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, absoluteBarPosition.Y + barWidth, barWidth, barLength );
-	        	scrollDrawBoxes[ 2 ] = new RectangleF( absoluteBarPosition.X, absoluteBarPosition.Y + barLength / 2 + barWidth, barWidth, barLength ); 
+	        	hotspots[ (int)HotspotsIndex.barSpace ] = new RectangleF( absoluteBarPosition.X - barWidth / 2, absoluteBarPosition.Y + barWidth, barWidth, barLength );
+	        	scrollDrawBoxes[ (int)ScrollDrawIndex.bar ] = new RectangleF( absoluteBarPosition.X, absoluteBarPosition.Y + barLength / 2 + barWidth, barWidth, barLength ); 
 	        	return true;
 	        }	//end-if
 	        
