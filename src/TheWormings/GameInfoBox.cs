@@ -113,7 +113,7 @@ namespace TheWormings
             //set width
             int charNumber = Math.Max(Math.Max(("Worms left: " + "00").Length,
                 ("Worms saved: " + "00" + "/" + "00").Length),header.Length);
-            width = (int)((float)(charNumber) * (0.8f) * currentLabelSize);
+            width = (int)(charNumber * 0.8f * currentLabelSize);
         }
 
         /// <summary>

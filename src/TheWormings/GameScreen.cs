@@ -242,79 +242,79 @@ namespace TheWormings
             IConfigSource source = Wormings.Settings;
             source.ExpandKeyValues();
 
-            Worm.StartEndCellPair[] tmp = new Worm.StartEndCellPair[Worm.StatesNumber];
+            Worm.StartEndCellPair[] stateCells = new Worm.StartEndCellPair[Worm.StatesNumber];
             for (int i = 0; i < Worm.StatesNumber; i++)
             {
-                tmp[i] = new Worm.StartEndCellPair();
+                stateCells[i] = new Worm.StartEndCellPair();
                 switch ((Worm.WormState)i)
                 {
                     case Worm.WormState.Walking:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("WalkingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("WalkingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("WalkingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("WalkingEndCell");
                         break;
                     case Worm.WormState.Blowing:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("BlowingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("BlowingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("BlowingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("BlowingEndCell");
                         break;
                     case Worm.WormState.Falling:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("FallingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("FallingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("FallingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("FallingEndCell");
                         break;
                     case Worm.WormState.Drilling:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("DrillingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("DrillingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("DrillingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("DrillingEndCell");
                         break;
                     case Worm.WormState.Parachuting:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("ParachutingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("ParachutingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("ParachutingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("ParachutingEndCell");
                         break;
                     case Worm.WormState.Stopping:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("StoppingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("StoppingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("StoppingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("StoppingEndCell");
                         break;
                     case Worm.WormState.Exploding:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("ExplodingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("ExplodingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("ExplodingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("ExplodingEndCell");
                         break;
                     case Worm.WormState.Splatting:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("SplattingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("SplattingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("SplattingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("SplattingEndCell");
                         break;
                     case Worm.WormState.PreparingToDrill:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("PreparingToDrillStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("PreparingToDrillEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("PreparingToDrillStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("PreparingToDrillEndCell");
                         break;
                     case Worm.WormState.PreparingToBlow:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("PreparingToBlowStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("PreparingToBlowEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("PreparingToBlowStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("PreparingToBlowEndCell");
                         break;
                     case Worm.WormState.PreparingToParachute:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("PreparingToParachuteStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("PreparingToParachuteEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("PreparingToParachuteStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("PreparingToParachuteEndCell");
                         break;
                     case Worm.WormState.BackFromBlowing:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("BackFromBlowingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("BackFromBlowingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("BackFromBlowingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("BackFromBlowingEndCell");
                         break;
                     case Worm.WormState.BackFromDrilling:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("BackFromDrillingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("BackFromDrillingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("BackFromDrillingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("BackFromDrillingEndCell");
                         break;
                     case Worm.WormState.BackFromParachuting:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("BackFromParachutingStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("BackFromParachutingEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("BackFromParachutingStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("BackFromParachutingEndCell");
                         break;
                     case Worm.WormState.Winning:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("WinningStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("WinningEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("WinningStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("WinningEndCell");
                         break;
                     case Worm.WormState.Dead:
-                        tmp[i].startCell = source.Configs["Animations"].GetInt("DeadStartCell");
-                        tmp[i].endCell = source.Configs["Animations"].GetInt("DeadEndCell");
+                        stateCells[i].startCell = source.Configs["Animations"].GetInt("DeadStartCell");
+                        stateCells[i].endCell = source.Configs["Animations"].GetInt("DeadEndCell");
                         break;
                 }
             }
-            Worm.StateCells = tmp;
+            Worm.StateCells = stateCells;
         }
 
         // Método responsável por carregar as texturas estáticas (entrada e saída)
@@ -324,36 +324,36 @@ namespace TheWormings
             IConfigSource source = Wormings.Settings;
             source.ExpandKeyValues();
 
-            string filePath = null;
-            string filePath2 = null;
+            string entranceFilePath = null;
+            string exitFilePath = null;
 
             switch (levelStyle)
             {
                 case LevelStyle.Classic :
-                    filePath = source.Configs["LevelStyles"].Get("ClassicStyleEntranceTexture");
-                    filePath2 = source.Configs["LevelStyles"].Get("ClassicStyleExitTexture");
+                    entranceFilePath = source.Configs["LevelStyles"].Get("ClassicStyleEntranceTexture");
+                    exitFilePath = source.Configs["LevelStyles"].Get("ClassicStyleExitTexture");
                     break;
 
                 case LevelStyle.Sci_Fi :
-                    filePath = source.Configs["LevelStyles"].Get("Sci-FiStyleEntranceTexture");
-                    filePath2 = source.Configs["LevelStyles"].Get("Sci-FiStyleExitTexture");
+                    entranceFilePath = source.Configs["LevelStyles"].Get("Sci-FiStyleEntranceTexture");
+                    exitFilePath = source.Configs["LevelStyles"].Get("Sci-FiStyleExitTexture");
                     break;
 
                 case LevelStyle.Inferno :
-                    filePath = source.Configs["LevelStyles"].Get("InfernoStyleEntranceTexture");
-                    filePath2 = source.Configs["LevelStyles"].Get("InfernoStyleExitTexture");
+                    entranceFilePath = source.Configs["LevelStyles"].Get("InfernoStyleEntranceTexture");
+                    exitFilePath = source.Configs["LevelStyles"].Get("InfernoStyleExitTexture");
                     break;
             }
 
-            ImageInformation info = TextureLoader.ImageInformationFromFile(filePath);
+            ImageInformation info = TextureLoader.ImageInformationFromFile(entranceFilePath);
 
-            entranceTexture = TextureLoader.FromFile(graphicsDevice, filePath, info.Width, info.Height,
+            entranceTexture = TextureLoader.FromFile(graphicsDevice, entranceFilePath, info.Width, info.Height,
                                                        0, Usage.None, Format.Unknown, Pool.Managed,
                                                        Filter.None, Filter.None, 0);
             entrance.Pivot = new Vector3(info.Width / 2, info.Height / 2, 0); // Posiciona a spritesheet no centro
 
-            info = TextureLoader.ImageInformationFromFile(filePath2);
-            exitTexture = TextureLoader.FromFile(graphicsDevice, filePath2, info.Width, info.Height,
+            info = TextureLoader.ImageInformationFromFile(exitFilePath);
+            exitTexture = TextureLoader.FromFile(graphicsDevice, exitFilePath, info.Width, info.Height,
                                                        0, Usage.None, Format.Unknown, Pool.Managed,
                                                        Filter.None, Filter.None, 0);
             exit.Pivot = new Vector3(info.Width / 2, info.Height / 2, 0); // Posiciona a spritesheet no centro
@@ -556,8 +556,7 @@ namespace TheWormings
                 {
                     if (worm.CurrentSoundBank != null && !worm.CurrentSoundBank.Disposed)
                     {
-                        BufferStatus status = worm.CurrentSoundBank.Status;
-                        if (status.Playing)
+                        if (worm.CurrentSoundBank.Status.Playing)
                         {
                             worm.CurrentSoundBank.Stop();
                         }
@@ -632,8 +631,7 @@ namespace TheWormings
 
             if (backgroundMusic != null && !backgroundMusic.Disposed)
             {
-                BufferStatus status = backgroundMusic.Status;
-                if (!status.Playing && musicOn)
+                if (!backgroundMusic.Status.Playing && musicOn)
                     backgroundMusic.Play(0, BufferPlayFlags.Looping);
             }
 
@@ -771,8 +769,7 @@ namespace TheWormings
                         // Stop the music
                         if (worm.CurrentSoundBank != null && !worm.CurrentSoundBank.Disposed)
                         {
-                            BufferStatus status = worm.CurrentSoundBank.Status;
-                            if (status.Playing)
+                            if (worm.CurrentSoundBank.Status.Playing)
                             {
                                 worm.CurrentSoundBank.Stop();
                             }
@@ -789,11 +786,10 @@ namespace TheWormings
                         if (worm != null && !worm.CurrentSoundBank.Disposed)
                         {
                             // Play the music
-                            BufferStatus status = worm.CurrentSoundBank.Status;
-                            if (!status.Playing)
+                            if (!worm.CurrentSoundBank.Status.Playing)
                             {
                                 // This lines assure the drilling effect to have no pauses
-                                if ((int)worm.CurrentSoundBankID == (int)Worm.SoundBanksID.Blow ||
+                                if (worm.CurrentSoundBankID == Worm.SoundBanksID.Blow ||
                                     worm.CurrentSoundBankID == Worm.SoundBanksID.Drill)
                                     worm.CurrentSoundBank.Play(0, BufferPlayFlags.Looping);
                                 else
@@ -813,8 +809,7 @@ namespace TheWormings
 
                 if (worm.CurrentSoundBank != null && !worm.CurrentSoundBank.Disposed)
                 {
-                    BufferStatus status = worm.CurrentSoundBank.Status;
-                    if (status.Playing)
+                    if (worm.CurrentSoundBank.Status.Playing)
                     {
                         worm.CurrentSoundBank.Stop();
                     }
@@ -898,18 +893,18 @@ namespace TheWormings
                 }
 
                 int mapLinePosition
-                             = (int)(dimension.Y / tileHeight);
+                             = dimension.Y / tileHeight;
                 int mapColumnPosition
-                             = (int)(dimension.X / tileWidth);
+                             = dimension.X / tileWidth;
                 // Intra image jump
                 int columnImagesIntraJump = dimension.X - tileWidth * mapColumnPosition;
                 int lineImagesIntraJump = dimension.Y - tileHeight * mapLinePosition;
 
                 /* Number of tiles to render */
                 int columnImagesAmount
-                   = (int)Math.Ceiling((float)(dimension.Width + columnImagesIntraJump) / (float)tileWidth);
+                   = (int)Math.Ceiling((float)(dimension.Width + columnImagesIntraJump) / tileWidth);
                 int lineImagesAmount
-                   = (int)Math.Ceiling((float)(dimension.Height + lineImagesIntraJump) / (float)tileHeight);
+                   = (int)Math.Ceiling((float)(dimension.Height + lineImagesIntraJump) / tileHeight);
 
                 // Rendering the backgrounds
                 int backgroundXNotRenderedCounter = 0;  // Counts the width of the part of the background not rendered
@@ -998,18 +993,18 @@ namespace TheWormings
                 }
                  
                 int mapLinePosition
-                             = (int)(explosionMapY / tileHeight);
+                             = explosionMapY / tileHeight;
                 int mapColumnPosition
-                             = (int)(explosionMapX / tileWidth);
+                             = explosionMapX / tileWidth;
                 // Intra image jump
                 int columnImagesIntraJump = explosionMapX - tileWidth * mapColumnPosition;
                 int lineImagesIntraJump = explosionMapY - tileHeight * mapLinePosition;
 
                 /* Number of tiles to render */
                 int columnImagesAmount
-                   = (int)Math.Ceiling((float)(explosionWidth + columnImagesIntraJump) / (float)tileWidth);
+                   = (int)Math.Ceiling((float)(explosionWidth + columnImagesIntraJump) / tileWidth);
                 int lineImagesAmount
-                   = (int)Math.Ceiling((float)(explosionHeight + lineImagesIntraJump) / (float)tileHeight);
+                   = (int)Math.Ceiling((float)(explosionHeight + lineImagesIntraJump) / tileHeight);
 
                 // Rendering the backgrounds
                 int backgroundXNotRenderedCounter = 0;
@@ -1121,7 +1116,7 @@ namespace TheWormings
                     // Play the music
                     
                     // This lines assure the drilling effect to have no pauses
-                    if ( (int)worm.CurrentSoundBankID == (int)Worm.SoundBanksID.Blow ||
+                    if ( worm.CurrentSoundBankID == Worm.SoundBanksID.Blow ||
                         worm.CurrentSoundBankID == Worm.SoundBanksID.Drill)
                         worm.CurrentSoundBank.Play(0, BufferPlayFlags.Looping);
                     else
@@ -1327,12 +1322,10 @@ namespace TheWormings
 
         private bool[,] GenerateExplosionMask(Texture deformMask, int width, int height)
         {
-            bool[,] explosionMask = new bool[height,width];
-
             uint[,] data = (uint[,])deformMask.LockRectangle(
                             typeof(uint), 0, LockFlags.ReadOnly, height, width);
 
-            explosionMask = GenerateMask(data, 0, 0, width, height);
+            bool[,] explosionMask = GenerateMask(data, 0, 0, width, height);
 
             deformMask.UnlockRectangle(0);
             return explosionMask;
@@ -1383,9 +1376,9 @@ namespace TheWormings
             tileMinBoundRowIndex = (int)(camera.Position.Y / tileHeight);
             tileMinBoundColumnIndex = (int)(camera.Position.X / tileWidth);
             tileMaxBoundRowIndex = tileMinBoundRowIndex 
-                                    + (int)Math.Ceiling((float)camera.ScreenSize.Height / (float)tileHeight) + 1;
+                                    + (int)Math.Ceiling((float)camera.ScreenSize.Height / tileHeight) + 1;
             tileMaxBoundColumnIndex = tileMinBoundColumnIndex 
-                                       + (int)Math.Ceiling((float)camera.ScreenSize.Width / (float)tileWidth) + 1;
+                                       + (int)Math.Ceiling((float)camera.ScreenSize.Width / tileWidth) + 1;
 
             // Ensuring that it's not bigger than the amount of tiles
             if(tileMaxBoundRowIndex >= backgroundSplitImages.GetLength(0))
@@ -1512,10 +1505,7 @@ namespace TheWormings
                                                                         {
                                                                             if (backgroundMusic != null && !backgroundMusic.Disposed)
                                                                             {
-                                                                                BufferStatus status = backgroundMusic.Status;
-
-
-                                                                                if (status.Playing)
+                                                                                if (backgroundMusic.Status.Playing)
                                                                                 {
                                                                                     backgroundMusic.Stop();
                                                                                     musicOn = false;
@@ -1621,7 +1611,7 @@ namespace TheWormings
                 {
                     bridgeType = BridgeType.Down;
                 }
-                else if (newBridgeType > 2)
+                else if (newBridgeType > (int)BridgeType.Down)
                 {
                     bridgeType = BridgeType.Base;
                 }
@@ -1695,9 +1685,9 @@ namespace TheWormings
 
         #region [ Bridge manipulation functions ]
 
-        private void UpdateBridgeType(BridgeType b)
+        private void UpdateBridgeType(BridgeType newBridgeType)
         {
-            if (b != currentBridgeType)
+            if (newBridgeType != currentBridgeType)
             {
 
                 int oldWidth = ((currentBridgeType == BridgeType.Base) ? baseBridgeDrawRectangle.Width
@@ -1709,7 +1699,7 @@ namespace TheWormings
                                                                         : leftDownBridgeDrawRectangle.Height))
                                   / 2;
 
-                currentBridgeType = b;
+                currentBridgeType = newBridgeType;
 
                 int newWidth = ((currentBridgeType == BridgeType.Base) ? baseBridgeDrawRectangle.Width
                                 : ((currentBridgeType == BridgeType.Up) ? leftUpBridgeDrawRectangle.Width
@@ -1785,10 +1775,10 @@ namespace TheWormings
                         {
                             if (currentBridgeMask[j, i] == true)
                             {
-                                PointF objPoint = new PointF(posX + i, posY + j);
+                                PointF maskPoint = new PointF(posX + i, posY + j);
 
-                                if (entranceCollision && entranceHitBox.Contains(objPoint) ||
-                                    exitCollision && exitHitBox.Contains(objPoint))
+                                if (entranceCollision && entranceHitBox.Contains(maskPoint) ||
+                                    exitCollision && exitHitBox.Contains(maskPoint))
                                 {
                                     bridgeWellPlaced = false;
                                     break;
@@ -1817,9 +1807,9 @@ namespace TheWormings
                                 {
                                     if (currentBridgeMask[j, i] == true)
                                     {
-                                        PointF objPoint = new PointF(posX + i, posY + j);
+                                        PointF maskPoint = new PointF(posX + i, posY + j);
 
-                                        if (wormHitBox.Contains(objPoint))
+                                        if (wormHitBox.Contains(maskPoint))
                                         {
                                             bridgeWellPlaced = false;
                                             break;
@@ -1901,13 +1891,13 @@ namespace TheWormings
                                       : currentBridgeType == BridgeType.Down ? leftDownBridgeDrawRectangle
                                                                             : leftUpBridgeDrawRectangle);
 
-                uint[,] data = (uint[,])Worm.WormSpritesheet.LockRectangle(
+                uint[,] spritesheetData = (uint[,])Worm.WormSpritesheet.LockRectangle(
                                   typeof(uint), 0, LockFlags.ReadOnly, spritesheetHeight, spritesheetWidth);
 
                 int amountOfMapTilesToModifyWidth
-                   = (int)Math.Ceiling((float)(currentBridgeRenderRectangle.Width + imageLeftJump) / (float)tileWidth);
+                   = (int)Math.Ceiling((float)(currentBridgeRenderRectangle.Width + imageLeftJump) / tileWidth);
                 int amountOfMapTilesToModifyHeight
-                   = (int)Math.Ceiling((float)(currentBridgeRenderRectangle.Height + imageTopJump) / (float)tileHeight);
+                   = (int)Math.Ceiling((float)(currentBridgeRenderRectangle.Height + imageTopJump) / tileHeight);
 
                 int notModifiedImageWidthCounter = 0;
                 
@@ -1923,7 +1913,7 @@ namespace TheWormings
                     notModifiedImageWidthCounter = 0;
                     for (int j = 0; j < amountOfMapTilesToModifyWidth; j++)
                     {
-                        uint[,] data2 = (uint[,])mapSplitImages[topTileImageIndex + i, leftTileImageIndex + j]
+                        uint[,] tileData = (uint[,])mapSplitImages[topTileImageIndex + i, leftTileImageIndex + j]
                             .LockRectangle(typeof(uint), 0, LockFlags.DoNotWait | LockFlags.NoSystemLock, tileHeight, tileWidth);
 
                         #region [ Pan Asian Version ]
@@ -1944,7 +1934,7 @@ namespace TheWormings
                                                           actualFillingY + heightNotRenderedCounter,
                                                           actualFillingX + notModifiedImageWidthCounter] == true)
                                 {
-                                    data2[line, col] = data[ 
+                                    tileData[line, col] = spritesheetData[ 
                                                                 currentBridgeRenderRectangle.Y + 
                                                                 actualFillingY + heightNotRenderedCounter,
                                                                 currentBridgeRenderRectangle.X +
@@ -2042,7 +2032,7 @@ namespace TheWormings
                     0, levelMinimumGoal, gameForm.ScreenSize);
 
                 // Cria o minimapa
-                miniMap = new Minimap((GameState)this, (int)WidgetID.MinimapId, new System.Drawing.Point(gameForm.ScreenSize.Width,
+                miniMap = new Minimap(this, (int)WidgetID.MinimapId, new System.Drawing.Point(gameForm.ScreenSize.Width,
                                gameForm.ScreenSize.Height), tilesRootPath + "/mini.png",
                                                     new Size(mapSplitImages.GetLength(1) * tileWidth,
                                                                   mapSplitImages.GetLength(0) * tileHeight));

@@ -90,7 +90,7 @@ namespace TheWormings
 			long now = 0;
 			NativeMethods.QueryPerformanceCounter(ref now);
 			// Seems strange to add elapsedTime but in this way the timer is resumed at the same point it was stopped.
-			runningTime += (float)(now - lastTime) / (float)ticksPerSecond;
+			runningTime += (float)(now - lastTime) / ticksPerSecond;
 			timerStopped = true;
 		}
 
@@ -106,15 +106,15 @@ namespace TheWormings
 
 			// Get the current frame's counter ticks and define fps and elapsed time.
 			NativeMethods.QueryPerformanceCounter(ref currentTime);
-			elapsedTime = (float)(currentTime - lastTime) / (float)ticksPerSecond;
+			elapsedTime = (float)(currentTime - lastTime) / ticksPerSecond;
 			runningTime += elapsedTime;
 			numFrames++;
 
 			// Update fps
 			if(currentTime - lastFPSUpdate >= FPSUpdateInterval)
 			{
-				float currentUpdateTime = (float)currentTime / (float)ticksPerSecond;
-				float previousUpdateTime = (float)lastFPSUpdate / (float)ticksPerSecond;
+				float currentUpdateTime = (float)currentTime / ticksPerSecond;
+				float previousUpdateTime = (float)lastFPSUpdate / ticksPerSecond;
 				fps = (float)numFrames / (currentUpdateTime - previousUpdateTime);
 				lastFPSUpdate = currentTime;
 				numFrames = 0;

@@ -23,7 +23,7 @@ namespace TheWormings
         public LevelListBox(GameState s, int id, Point pos, int width, int height,
             string[] levelDescriptorPaths)
         {
-            SendEvent = new SendEventToOwner(s.OnWidget);
+            SendEvent = s.OnWidget;
             position = pos;
             this.height = height;
             this.width = width;
@@ -74,9 +74,9 @@ namespace TheWormings
 
                 descriptor.MinimapSize = new Size(minimapWidth, minimapHeight);
 
-                string screenshotPath = source.Configs["LevelDescription"].Get("TilesRootPath");
+                string tilesRootPath = source.Configs["LevelDescription"].Get("TilesRootPath");
 
-                descriptor.ScreenshotPath = screenshotPath + "/mini.png";
+                descriptor.ScreenshotPath = tilesRootPath + "/mini.png";
 
                 descriptor.IniPath = levelDescriptorPaths[i];
 

@@ -9,7 +9,7 @@ namespace TheWormings
 {
 	/// <summary>
 	/// Game state that is responsible for the creation of the new updated 
-	/// LoadingScreenState, not the first one
+	/// LoadingScreen, not the first one
 	/// </summary>
 	public class LevelSelectionScreen : GameState
 	{
@@ -25,7 +25,7 @@ namespace TheWormings
 		/// </summary>
 		private Wormings gameForm;
 
-		// gameOptions.ini retrieved info
+		// Wormings.ini retrieved info
 		/// <summary>
 		/// Font for the title
 		/// </summary>
@@ -292,11 +292,11 @@ namespace TheWormings
 		private void FindLevelDescr(string levelsDir)
 		{
 			DirectoryInfo levelsDirInfo = new DirectoryInfo(levelsDir);
-			FileInfo[] levelList = levelsDirInfo.GetFiles("*.ini");
-			this.levelDescPaths = new string[levelList.Length];
-			for(int i = 0; i < levelList.Length; i++)
+			FileInfo[] levelFiles = levelsDirInfo.GetFiles("*.ini");
+			this.levelDescPaths = new string[levelFiles.Length];
+			for(int i = 0; i < levelFiles.Length; i++)
 			{
-				this.levelDescPaths[i] = levelList[i].FullName;
+				this.levelDescPaths[i] = levelFiles[i].FullName;
 			}
 		}
 

@@ -28,14 +28,14 @@ namespace TheWormings
         }
         public override void Initialize()
         {
-            Nini.Config.IConfigSource iniFile = Wormings.Settings;
-            iniFile.ExpandKeyValues();
-            string fontFileName = iniFile.Configs["Resources"].Get("MenuFontFile");
-            string fontTextureFileName = iniFile.Configs["Resources"].Get("MenuFontTexture");
+            Nini.Config.IConfigSource settings = Wormings.Settings;
+            settings.ExpandKeyValues();
+            string fontFileName = settings.Configs["Resources"].Get("MenuFontFile");
+            string fontTextureFileName = settings.Configs["Resources"].Get("MenuFontTexture");
             font = new BitmapFont(fontFileName, fontTextureFileName);
-            float minSize = iniFile.Configs["OptionsScreenFontConfig"].GetFloat("MenuMinSize");
-            float mediumSize = iniFile.Configs["OptionsScreenFontConfig"].GetFloat("MenuMediumSize");
-            float maxSize = iniFile.Configs["OptionsScreenFontConfig"].GetFloat("MenuMaxSize");
+            float minSize = settings.Configs["OptionsScreenFontConfig"].GetFloat("MenuMinSize");
+            float mediumSize = settings.Configs["OptionsScreenFontConfig"].GetFloat("MenuMediumSize");
+            float maxSize = settings.Configs["OptionsScreenFontConfig"].GetFloat("MenuMaxSize");
 
            
             Size screen = gameForm.ScreenSize;
@@ -97,11 +97,11 @@ namespace TheWormings
                 int increments = (int)(lastUpdate / this.shiftColorTime);
                 lastUpdate -= increments * this.shiftColorTime;
 
-                this.currentTextColor.Red += 1.0f / (float)(increments*2);
-                this.currentTextColor.Blue += 1.0f / (float)(increments*3);
+                this.currentTextColor.Red += 1.0f / (increments*2);
+                this.currentTextColor.Blue += 1.0f / (increments*3);
                 BuildText();
             }
-            if (gameScreen != null && preloadingIsDone==true)
+            if (gameScreen != null && preloadingIsDone)
             {
                 result.PopCurrentState = true;
                 result.NewState = gameScreen;

@@ -139,7 +139,7 @@ namespace TheWormings
                     break;
                 case "New game":
                     menuLoop.Stop();
-                    nextGameState = nextGameState = new LevelSelectionScreen(gameForm);
+                    nextGameState = new LevelSelectionScreen(gameForm);
                     break;
             }
         }

@@ -16,7 +16,7 @@ namespace TheWormings
             public IntPtr wParam;
             public IntPtr lParam;
             public uint time;
-            public System.Drawing.Point p;
+            public System.Drawing.Point pt;
         }
 
         [SuppressUnmanagedCodeSecurity]

@@ -211,7 +211,7 @@ namespace TheWormings
 			// Area for text.
 			int ySpace = 20;		// Y-Space for eleborating text area.
 			int textWidth = (int)(title.Length * titleSize);
-			titleFont.AddString(title, new RectangleF((clientSize.Width - textWidth) / 2, (int)(clientSize.Height / TITLE_DISTANCE_FACTOR),
+			titleFont.AddString(title, new RectangleF((clientSize.Width - textWidth) / 2, clientSize.Height / TITLE_DISTANCE_FACTOR,
 				textWidth, titleSize + ySpace),
 				BitmapFont.Align.Center, titleSize, titleColor, true);
 		}
@@ -348,7 +348,7 @@ namespace TheWormings
 				int id = (i == 1) ? (int)WidgetID.FXVOLSLIDER : (int)WidgetID.MUSICVOLSLIDER;
 				int initialValue = (i == 0) ? gameForm.MusicVolume : gameForm.EffectsVolume;
 				
-				volSliders[i] = new Slider(this, (int)id, 0, 100, initialValue, true);
+				volSliders[i] = new Slider(this, id, 0, 100, initialValue, true);
 			}
 
 			// Set up widgets and sliders textures.
@@ -361,7 +361,7 @@ namespace TheWormings
 
 		public override StackUpdate OnGameProcessing(float elapsedTime)
 		{
-			StackUpdate update = default(StackUpdate);
+			StackUpdate update = new StackUpdate();
 			update.PopCurrentState = saveAndExit;
 			update.NewState = nextGameState;
 
@@ -525,7 +525,7 @@ namespace TheWormings
 			{
 				if(volSliders[i].OnMouseDown(e))
 				{
-					this.highlightedIndex = (volSliders[i].WidgetID == 1) ? 3 : 2;
+					this.highlightedIndex = (volSliders[i].WidgetID == (int)WidgetID.FXVOLSLIDER) ? 3 : 2;
 					HighlightMenu();
 					return;
 				}
@@ -563,8 +563,8 @@ namespace TheWormings
 					highlightedIndex = 1;
 					HighlightMenu();
 					bool windowed = gameForm.CurrentSettings.PresentParameters.Windowed;
-					bool exchange = fullscreenVars[j].Label == "No";
-					if(windowed != exchange)
+					bool wantWindowed = fullscreenVars[j].Label == "No";
+					if(windowed != wantWindowed)
 					{
 						ToggleFullscreen();
 					}
@@ -584,7 +584,7 @@ namespace TheWormings
 			{
 				if(volSliders[i].OnMouseMove(e))
 				{
-					this.highlightedIndex = (volSliders[i].WidgetID == 1) ? 3 : 2;
+					this.highlightedIndex = (volSliders[i].WidgetID == (int)WidgetID.FXVOLSLIDER) ? 3 : 2;
 					HighlightMenu();
 					return;
 				}
@@ -654,8 +654,7 @@ namespace TheWormings
 
 		private void HandleMenuSelection()
 		{
-			string option = menuItems[highlightedIndex].Label;
-			switch(option)
+			switch(menuItems[highlightedIndex].Label)
 			{
 				case "Back":
 					WriteToIniSettings();

@@ -159,25 +159,25 @@ namespace TheWormings
 
                 Texture currentArrow;
                 PointF arrowPosition, center;
-                Color c;
+                Color arrowColor;
                 float rotation;
                 if(i == 0)
                 {
                     arrowPosition = new PointF(boundingBox.X + arrowSize.Width, boundingBox.Y + (boundingBox.Height / 2));
                     rotation = (float) Math.PI;
-                    c = leftArrowIsPressed? Color.GreenYellow : Color.White;
+                    arrowColor = leftArrowIsPressed? Color.GreenYellow : Color.White;
                     currentArrow = !leftArrowIsSelected ? normalArrowTexture : selectedArrowTexture;
                 }
                 else
                 {
                     arrowPosition = new PointF(boundingBox.X + boundingBox.Width - arrowSize.Width, boundingBox.Y + (boundingBox.Height / 2));
                     rotation = 0;
-                    c = rightArrowIsPressed ? Color.GreenYellow : Color.White;
+                    arrowColor = rightArrowIsPressed ? Color.GreenYellow : Color.White;
                     currentArrow = !rightArrowIsSelected ? normalArrowTexture : selectedArrowTexture;
                 }
                 center = new PointF(arrowSize.Width / 2, arrowSize.Height / 2);
                 batchSprite.Draw2D(currentArrow, Rectangle.Empty, arrowSize, center, rotation,
-                                   arrowPosition, c);
+                                   arrowPosition, arrowColor);
             }
 
             batchSprite.End();

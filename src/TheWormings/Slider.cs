@@ -372,15 +372,15 @@ namespace TheWormings
             PointF absoluteMarkerPos;
 
             //dispose this object explicitly using 'using to guarantee cleanup
-            using (Line slider = new Line(graphicsDevice))
+            using (Line sliderLine = new Line(graphicsDevice))
             {
                 //step through 4 lines var
                 for (int n = 3; n >= 0; n--)
                 {
-                    float adjustLineSize1 = (CurrentLabelSize == LabelSize.MAX) ? 1.0f :
+                    float lineSizeFactor = (CurrentLabelSize == LabelSize.MAX) ? 1.0f :
                         (CurrentLabelSize == LabelSize.MIN) ? 0.6f : 0.8f;
                     Vector2[] line = new Vector2[2];
-                    Color lineColor1;
+                    Color currentLineColor;
                     float lineThikness;
                     switch (n)
                     {
@@ -397,20 +397,20 @@ namespace TheWormings
                             line[1] = new Vector2(boundingBox.X + boundingBox.Width, boundingBox.Y + boundingBox.Height * 0.5f);
                             break;
                     }
-                    lineColor1 = (n < 2) ? stopsColor : lineColor;
-                    lineThikness = (n < 2) ? 7.0f * adjustLineSize1 : 5.0f*adjustLineSize1;
-                    slider.Width = lineThikness;
-                    slider.Antialias = false;
-                    slider.Begin();
-                    slider.Draw(line, lineColor1);
-                    slider.End();
+                    currentLineColor = (n < 2) ? stopsColor : lineColor;
+                    lineThikness = (n < 2) ? 7.0f * lineSizeFactor : 5.0f*lineSizeFactor;
+                    sliderLine.Width = lineThikness;
+                    sliderLine.Antialias = false;
+                    sliderLine.Begin();
+                    sliderLine.Draw(line, currentLineColor);
+                    sliderLine.End();
                 }
             }
 
             font.Render(graphicsDevice);
 
             {
-                markerTexture = (markerIsHighlighted == false) ? normalMarkerTexture : selectedMarkerTexture;
+                markerTexture = (!markerIsHighlighted) ? normalMarkerTexture : selectedMarkerTexture;
 
                 {
                     absoluteMarkerPos = new PointF(absoluteMarkerPosition -
@@ -466,10 +466,10 @@ namespace TheWormings
         private void BuildText(bool currentOnly, bool intFormat)
         {
             //find biggest string in min-max
-            int biggestValue = Math.Max(rangeMin.ToString().Length,
+            int longestLabelLength = Math.Max(rangeMin.ToString().Length,
                 rangeMax.ToString().Length);
             //calculate a smallest size for the drawing rectangle
-            int w = (int)(biggestValue * currentLabelSize);
+            int w = (int)(longestLabelLength * currentLabelSize);
             //declare the rectangle
             Rectangle drawRect;
 
@@ -543,12 +543,12 @@ namespace TheWormings
         /// </summary>
         public void Increment()
         {
-            MarkerPosition += (float)step;
+            MarkerPosition += step;
         }
 
         public void Decrement()
         {
-            MarkerPosition -= (float)step;
+            MarkerPosition -= step;
         }
     }
 }

@@ -595,12 +595,8 @@ namespace TheWormings
         public void ChangeGraphicsDeviceSettings(GraphicsSettings newSettings)
         {
             Pause(true, true);
-            GraphicsSettings oldSettings = CurrentSettings;
 
-            bool oldWindowed = oldSettings.PresentParameters.Windowed;
-            bool newWindowed = newSettings.PresentParameters.Windowed;
-
-            if (!newWindowed)
+            if (!newSettings.PresentParameters.Windowed)
                 this.FormBorderStyle = FormBorderStyle.None;
 
             else

@@ -27,10 +27,9 @@ namespace TheWormings
 
         public override string ToString()
         {
-            string tempString = this.CreateFlags + "\n" +                                
+            return this.CreateFlags + "\n" +                                
                                 this.PresentParameters + "\n" +
                                 this.WindowSize + "\n";
-            return tempString;
         }
     }
 }
