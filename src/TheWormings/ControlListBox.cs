@@ -205,7 +205,7 @@ namespace TheWormings
                     return true;
                 }
 
-                int pointerYPosition = e.Y - position.Y;
+                int pointerYPosition = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
                 int index = visibleLowerIndex + (int)(pointerYPosition / currentLabelSize);
                 
                 if (index < mapping.Length)
@@ -255,7 +255,7 @@ namespace TheWormings
                     }
                     break;
                 case (int)HotspotsIndex.voices:
-                    int pointerYPosition = e.Y - position.Y;
+                    int pointerYPosition = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
                     int index = visibleLowerIndex + (int)(pointerYPosition / currentLabelSize);
                     if (index < mapping.Length)
                     {

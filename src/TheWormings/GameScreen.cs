@@ -1092,6 +1092,7 @@ namespace TheWormings
                 // If it's playing, pause it
                 if (worm.CurrentSoundBank != null && !worm.CurrentSoundBank.Disposed)
                 {
+                    worm.CurrentSoundBufferPos = -1;
                     if (worm.CurrentSoundBank.Status.Playing)
                     {
                         worm.CurrentSoundBufferPos = worm.CurrentSoundBank.PlayPosition;
@@ -1112,16 +1113,15 @@ namespace TheWormings
                     if (worm.CurrentSoundBufferPos != -1)
                     {
                         worm.CurrentSoundBank.SetCurrentPosition(worm.CurrentSoundBufferPos);
+                        // Play the music
+
+                        // This lines assure the drilling effect to have no pauses
+                        if ( worm.CurrentSoundBankID == Worm.SoundBanksID.Blow ||
+                            worm.CurrentSoundBankID == Worm.SoundBanksID.Drill)
+                            worm.CurrentSoundBank.Play(0, BufferPlayFlags.Looping);
+                        else
+                            worm.CurrentSoundBank.Play(0, BufferPlayFlags.Default);
                     }
-                    // Play the music
-                    
-                    // This lines assure the drilling effect to have no pauses
-                    if ( worm.CurrentSoundBankID == Worm.SoundBanksID.Blow ||
-                        worm.CurrentSoundBankID == Worm.SoundBanksID.Drill)
-                        worm.CurrentSoundBank.Play(0, BufferPlayFlags.Looping);
-                    else
-                        worm.CurrentSoundBank.Play(0, BufferPlayFlags.Default);
-                    
                 }
             }
         }
@@ -1981,7 +1981,7 @@ namespace TheWormings
 			{
                 for (j = 0; j < 5; j++)
                 {
-                    if (booleanMap[lastPoint + j, x] == true)
+                    if (lastPoint + j < booleanMap.GetLength(0) && booleanMap[lastPoint + j, x] == true)
                     {
                        break;
                     }

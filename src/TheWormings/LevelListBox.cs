@@ -124,7 +124,7 @@ namespace TheWormings
         {
             if (hotspots[(int)HotspotsIndex.voices].Contains(e.Location))
             {
-                int yOffset = e.Y - position.Y;
+                int yOffset = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
                 int arrayIndex = visibleLowerIndex + (int)(yOffset / currentLabelSize);
 
                 if (arrayIndex < levelDescriptors.Length)
@@ -180,7 +180,7 @@ namespace TheWormings
 
                 case ((int)HotspotsIndex.voices):
                     {
-                        int yOffset = e.Y - position.Y;
+                        int yOffset = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
                         int arrayIndex = visibleLowerIndex + (int)(yOffset / currentLabelSize);
 
                         if (arrayIndex < levelDescriptors.Length)

@@ -322,7 +322,7 @@ namespace TheWormings
 
         private void genHotspots()
         {
-            hotspots[0] = new RectangleF(new PointF(position.X + borderThickness,position.Y + borderThickness), new SizeF(width - borderThickness, height - borderThickness));
+            hotspots[0] = new RectangleF(new PointF(position.X + borderThickness,position.Y + borderThickness), new SizeF(width - borderThickness * 2, height - borderThickness * 2));
         }
     }
 }

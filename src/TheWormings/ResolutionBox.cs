@@ -126,8 +126,9 @@ namespace TheWormings
         public override bool OnKeyUp(KeyEventArgs e)
         {
             leftArrowIsPressed = rightArrowIsPressed = false;
-            leftArrowIsSelected = hotspots[0].Contains(Cursor.Position);
-            rightArrowIsSelected = hotspots[1].Contains(Cursor.Position);
+            Point cursor = Application.OpenForms[0].PointToClient(Cursor.Position);
+            leftArrowIsSelected = hotspots[0].Contains(cursor);
+            rightArrowIsSelected = hotspots[1].Contains(cursor);
             return false;
         }
 
@@ -188,8 +189,9 @@ namespace TheWormings
             base.UpdateXYSize(pos, newWidth, newHeight);
             BuildText();
             genHotspots();
-            leftArrowIsSelected = hotspots[0].Contains(Cursor.Position);
-            rightArrowIsSelected = hotspots[1].Contains(Cursor.Position);
+            Point cursor = Application.OpenForms[0].PointToClient(Cursor.Position);
+            leftArrowIsSelected = hotspots[0].Contains(cursor);
+            rightArrowIsSelected = hotspots[1].Contains(cursor);
             leftArrowIsPressed = rightArrowIsPressed = false;
         }
         public override void OnResetDevice(Device graphicsDevice)

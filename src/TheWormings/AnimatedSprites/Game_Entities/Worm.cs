@@ -24,7 +24,7 @@ namespace TheWormings {
 			Dead, Winning};
 		private WormState state;
 		private Vector2 velocity;
-		private float remainingActionTime = -1.0f;
+		private float remainingActionTime = -1.0f, remainingExplosionTime = -1.0f;
 		public WormState State {
 			get {return state;}
 			set {
@@ -118,7 +118,7 @@ namespace TheWormings {
 					case WormState.Walking: case WormState.BackFromDrilling: case WormState.BackFromBlowing: case WormState.BackFromParachuting:
 						if (waitingToBlow) ret = "Blow";
 						if (isAbleToParachute) ret += ((ret.Length > 0) ? "/" : "") + "Parachute";
-						if (isGoingToExplode) ret += ((ret.Length > 0) ? "/" : "") + "Exploding (" + (int)remainingActionTime + "s)";
+						if (isGoingToExplode) ret += ((ret.Length > 0) ? "/" : "") + "Exploding (" + (int)remainingExplosionTime + "s)";
 						if (ret.Length == 0) ret = "Walk";
 						return ret;
 					case WormState.Blowing: case WormState.PreparingToBlow: ret = "Blow"; break;
@@ -131,7 +131,7 @@ namespace TheWormings {
 					case WormState.Stopping: return "Stop";
 				}
 				if (isAbleToParachute && ret != "Parachute") ret += "/Parachute";
-				else if (isGoingToExplode && ret != "Exploding") ret += "/Exploding (" + (int)remainingActionTime + "s)";
+				if (isGoingToExplode && ret != "Exploding") ret += "/Exploding (" + (int)remainingExplosionTime + "s)";
 				return ret;
 			}
 		}
@@ -163,13 +163,13 @@ namespace TheWormings {
 		public void Update (float elapsedTime, bool[,] booleanMap, List<Worm> stoppers) {
 			if (state == WormState.Blowing || state == WormState.Drilling || isGoingToExplode) {
 				remainingActionTime -= elapsedTime;
-				if (remainingActionTime < 0) {
+				remainingExplosionTime -= elapsedTime;
+				if (isGoingToExplode && remainingExplosionTime < 0) {
+					isGoingToExplode = false;
+					State = WormState.Exploding; highlightedDraw = false;
+				} else if (remainingActionTime < 0) {
 					if (state == WormState.Blowing) State = WormState.BackFromBlowing;
 					else if (state == WormState.Drilling) State = WormState.BackFromDrilling;
-					else {
-						isGoingToExplode = false;
-						State = WormState.Exploding; highlightedDraw = false;
-					}
 				}
 			}
 			Vector2 expectedVel = velocity * elapsedTime;
@@ -374,7 +374,7 @@ namespace TheWormings {
 							highlightedDraw = true;
 							isGoingToExplode = true;
 							ret = true;
-							remainingActionTime = explosionCountdown;
+							remainingExplosionTime = explosionCountdown;
 						}
 					break;
 				case ActionID.Parachute:
