@@ -61,7 +61,7 @@ namespace TheWormings
         {
             font.ClearStrings();
 
-            int padding = (int)Math.Ceiling((borderThickness * 2.2f));
+            int padding = TextPadding;
             int actualDrawX = position.X + padding;
             int displayStartDrawY = position.Y + padding;
 
@@ -205,7 +205,7 @@ namespace TheWormings
                     return true;
                 }
 
-                int pointerYPosition = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
+                int pointerYPosition = e.Y - position.Y - TextPadding;
                 int index = visibleLowerIndex + (int)(pointerYPosition / currentLabelSize);
                 
                 if (index < mapping.Length)
@@ -255,7 +255,7 @@ namespace TheWormings
                     }
                     break;
                 case (int)HotspotsIndex.voices:
-                    int pointerYPosition = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
+                    int pointerYPosition = e.Y - position.Y - TextPadding;
                     int index = visibleLowerIndex + (int)(pointerYPosition / currentLabelSize);
                     if (index < mapping.Length)
                     {

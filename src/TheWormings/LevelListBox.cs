@@ -92,7 +92,7 @@ namespace TheWormings
         {
             font.ClearStrings();
             
-            int deltaLeft = (int)Math.Ceiling(borderThickness * 2.2f);
+            int deltaLeft = TextPadding;
 
             int textX = position.X + deltaLeft;
             int textY = position.Y + deltaLeft;
@@ -124,7 +124,7 @@ namespace TheWormings
         {
             if (hotspots[(int)HotspotsIndex.voices].Contains(e.Location))
             {
-                int yOffset = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
+                int yOffset = e.Y - position.Y - TextPadding;
                 int arrayIndex = visibleLowerIndex + (int)(yOffset / currentLabelSize);
 
                 if (arrayIndex < levelDescriptors.Length)
@@ -180,7 +180,7 @@ namespace TheWormings
 
                 case ((int)HotspotsIndex.voices):
                     {
-                        int yOffset = e.Y - position.Y - (int)Math.Ceiling(borderThickness * 2.2f);
+                        int yOffset = e.Y - position.Y - TextPadding;
                         int arrayIndex = visibleLowerIndex + (int)(yOffset / currentLabelSize);
 
                         if (arrayIndex < levelDescriptors.Length)

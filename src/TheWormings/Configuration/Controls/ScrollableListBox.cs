@@ -37,6 +37,8 @@ namespace TheWormings
 		protected float  borderThickness = 3;
 		protected float  innerBorderThickness = 1;
 		protected Color  innerBorderColor = Color.PaleTurquoise;
+		// Distance from the box's corner to the text of the first row, for drawing and for clicks.
+		protected int    TextPadding { get { return ( int )Math.Ceiling( borderThickness * 2.2f ); } }
 		
 		protected int    visibleRows;
 		protected int    totalRows;
